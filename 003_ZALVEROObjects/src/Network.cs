@@ -1,0 +1,220 @@
+using ZALVERO.Net;
+using System;
+using System.Collections;
+
+namespace ZALVERO.Objects {
+    public class Network {
+        public IPAddress Address;
+        public IPAddress Mask;
+        public SortedList Devices = new SortedList();
+    }
+
+    /// <summary>
+    /// Holds discovered devices and derives the subnet list from them lazily, rebuilding when
+    /// IsDirty is set.
+    /// </summary>
+    public class Discovery {
+        public  bool Modified = false;
+        private Hashtable Networks;
+        private bool IsDirty;
+        private ArrayList  Devices;
+
+        private System.Threading.ReaderWriterLock rwlock;
+
+        public Discovery() {
+            this.Devices = new ArrayList();
+        }
+
+        //Safe function
+        public void AddDevice(Device dev) {
+            if(this.rwlock == null)
+                this.rwlock = new System.Threading.ReaderWriterLock();
+            // Infinite wait; the lock is created lazily, so two first callers could each create
+            // their own.
+            this.rwlock.AcquireWriterLock(-1);
+            if(!this.Devices.Contains(dev))
+                this.Devices.Add(dev);
+            this.rwlock.ReleaseWriterLock();
+            // Set outside the lock; the network rebuild is not itself guarded by rwlock.
+            this.IsDirty = true;
+        }
+
+        public SortedList GetNetworks() {
+            if(IsDirty || this.Networks == null) {
+                RecreateNetworks();
+            }
+            // Returns a copy so callers can iterate while the table is rebuilt; the Network
+            // objects are shared.
+            return new SortedList(this.Networks);
+        }
+        public Network GetNetwork(string net) {
+            IPAddress temp = new IPAddress(net);
+            // Networks are keyed by base address as long, so the string must be the exact network
+            // address or null comes back.
+            return (Network)GetNetworks()[temp.ToLong()];
+        }
+        public ArrayList GetDevices() {
+            return this.Devices;
+        }
+        public SortedList GetDevicesInNetwork(string net) {
+            return GetNetwork(net).Devices;
+        }
+        public void RemoveNetwork(string net) {
+            IDictionaryEnumerator newEnum = GetDevicesInNetwork(net).GetEnumerator();
+            while(newEnum.MoveNext()) {
+                Device tempdev = (Device) newEnum.Value;
+                // Devices left with no network are dropped from the device list as well.
+                tempdev.Associations.Remove(GetNetwork(net));
+                if(tempdev.Associations.Count == 0)
+                    this.Devices.Remove(tempdev);
+            }
+            this.Networks.Remove(new IPAddress(net).ToLong());
+            this.IsDirty = true;
+        }
+        public void RemoveDevice(ref Device d) {
+            System.Collections.IEnumerator enumi = d.Associations.GetEnumerator();
+            
+			while (enumi.MoveNext()) {
+				Network n = (Network)enumi.Current;
+				n.Devices.RemoveAt(n.Devices.IndexOfValue(d));
+			}
+            this.Devices.Remove(d);
+            this.IsDirty = true;
+        }
+
+
+        /// <summary>
+        /// Rebuilds subnets in four passes: collect per-host networks, merge neighbours, create
+        /// Network objects, attach devices, then drop empty ones.
+        /// </summary>
+        private void RecreateNetworks() {
+            this.Networks = new Hashtable();
+            IDictionaryEnumerator enumi;
+            ArrayList arGec = new ArrayList();
+			System.Collections.IEnumerator myEnumerator = this.Devices.GetEnumerator();
+
+			while(myEnumerator.MoveNext()) {
+				Device d = (Device)myEnumerator.Current;
+                foreach(NIC n in d.NICs) {
+                    foreach(Host h in n.Hosts) {
+                        long newlong = h.Address.ToLong();
+                        long maskvalue;
+                        if(h.Mask.IsValidMask())
+                            maskvalue = h.Mask.ToLong();
+                        else
+                            maskvalue = 0; 
+                        long tempvalue = ((newlong & maskvalue) * 256) + ((maskvalue == 0) ? maskvalue : h.Mask.ToMask());
+                        if(!arGec.Contains(tempvalue))
+                            arGec.Add(tempvalue);
+                    }
+                }
+            }
+
+            // Sorted each pass because merges append to the end; n only advances when no change
+            // happened at position n.
+            for(int n = 0; n < arGec.Count-1;) {
+                arGec.Sort();
+                IPAddress base1 = new IPAddress((long)arGec[n] / 256);
+                int maskbit = (int)((long)arGec[n] % 256);
+                
+                IPAddress base2 = new IPAddress((long)arGec[n+1] / 256);
+                // Same base: the first (shorter prefix after sort) entry is removed, keeping the
+                // longer prefix.
+                if(base2 == base1) { 
+                    arGec.RemoveAt(n);
+                } else if( (base2 & IPAddress.FromMask(maskbit)) == base1) {
+                    arGec.RemoveAt(n);
+                    arGec.Add(base1.ToLong()*256 + maskbit + 1);
+                    // Base of the upper half: adds 2^(31-maskbit), which is half the block size of
+                    // a /maskbit.
+                    long tempp = (uint)base1 + (long)Math.Pow(2,31-maskbit);
+                    if(!arGec.Contains(tempp*256 + maskbit + 1))
+                        arGec.Add(tempp*256 + maskbit + 1);
+                    
+                } else {
+                    n++;
+                }
+            }
+
+            arGec.Sort();
+            myEnumerator = arGec.GetEnumerator();
+            while(myEnumerator.MoveNext()) {
+                Network g = new Network();
+                g.Address = new IPAddress((long)myEnumerator.Current/256);
+                g.Mask = IPAddress.FromMask((int)((long)myEnumerator.Current % 256));
+                this.Networks.Add(g.Address.ToLong(), g);
+            }
+
+			myEnumerator = this.Devices.GetEnumerator();
+			while(myEnumerator.MoveNext()) {
+				Device d = (Device)myEnumerator.Current;
+                foreach(NIC n in d.NICs) {
+                    // Associations is reset per NIC, so only the last NIC's networks remain on the
+                    // device.
+                    d.Associations = new ArrayList();
+                    if(n.Type != NICTypeEnum.Loopback) {
+                        foreach(Host h in n.Hosts) {
+                            enumi = this.Networks.GetEnumerator();
+                            while(enumi.MoveNext()) {
+                                Network g = (Network)enumi.Value;
+                                if((h.Address & g.Mask) == g.Address) {
+                                    if(!d.Associations.Contains(g))
+                                        d.Associations.Add(g);
+                                    // Keyed by host address; a second device with the same address
+                                    // replaces the first.
+                                    g.Devices[h.Address.ToLong()] = d;
+                                    // Each address joins only the first matching network from the
+                                    // hash table's order.
+                                    break;
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+
+            enumi = this.Networks.GetEnumerator();
+            while(enumi.MoveNext()) {
+                if(((Network)enumi.Value).Devices.Count == 0) {	//Remove unused networks
+                    this.Networks.Remove(enumi.Key);
+                    // Removing during enumeration invalidates it, so enumeration restarts from the
+                    // beginning.
+                    enumi = this.Networks.GetEnumerator();
+                }
+            }
+
+            this.IsDirty = false;
+        }
+
+        /// <summary>
+        /// Linear search over all addresses of all devices; returns null when none matches.
+        /// </summary>
+        public Device FindDevice(IPAddress Host) {
+            if(this.rwlock == null)
+                this.rwlock = new System.Threading.ReaderWriterLock();
+            this.rwlock.AcquireReaderLock(-1);
+            Device tempDevice = null;
+            bool endloop = false;
+            System.Collections.IEnumerator myEnumerator = Devices.GetEnumerator();
+            
+			while(myEnumerator.MoveNext()) {
+				Device d = (Device)myEnumerator.Current;
+                for(int x = 0; x < d.NICs.Length; x++) {
+                    NIC n = d.NICs[x];
+                    for(int y = 0; y < n.Hosts.Length; y++) {
+                        // Compares with ==, so the result depends on IPAddress defining equality
+                        // by value.
+                        if(n.Hosts[y].Address == Host) {
+                            tempDevice = d;
+                            endloop = true;
+                            break;
+                        }
+                    }
+                }
+                if(endloop) break;
+            }
+            this.rwlock.ReleaseReaderLock();
+            return tempDevice;
+        }
+    }
+}
