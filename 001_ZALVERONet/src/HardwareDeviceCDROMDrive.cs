@@ -14,7 +14,7 @@ namespace ZALVERO.Net
         {
             SortedList Properties = Instance.GetProperties();
 
-            this.Class = HardwareClass.Disk;
+            this.Class = HardwareClass.STORAGE;
             // The drive has its model text in Name, which is why it is shown under the Model label
             // below.
             this.Name = Instance.GetString("Name");

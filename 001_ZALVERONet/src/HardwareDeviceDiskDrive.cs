@@ -20,7 +20,7 @@ namespace ZALVERO.Net
 
             // Name is taken from Model before the presence check, so the name comes from whatever
             // GetString returns when Model is missing.
-            this.Class = HardwareClass.Disk;
+            this.Class = HardwareClass.STORAGE;
             this.Name = Instance.GetString("Model");
 
             if (Properties.ContainsKey("Manufacturer"))

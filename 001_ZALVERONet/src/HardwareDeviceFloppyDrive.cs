@@ -13,7 +13,7 @@ namespace ZALVERO.Net
         {
             SortedList Properties = Instance.GetProperties();
 
-            this.Class = HardwareClass.Disk;
+            this.Class = HardwareClass.STORAGE;
             this.Name = Instance.GetString("Name");
 
             if (Properties.ContainsKey("Manufacturer"))

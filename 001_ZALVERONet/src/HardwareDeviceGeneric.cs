@@ -18,7 +18,7 @@ namespace ZALVERO.Net
 		{
 			System.Collections.SortedList oProps = Instance.GetProperties();
 
-			Class = HardwareClass.Device;
+			Class = HardwareClass.DEVICE;
 			Name = Instance.GetString("Description");
 
 			System.Collections.IDictionaryEnumerator miProps = oProps.GetEnumerator();

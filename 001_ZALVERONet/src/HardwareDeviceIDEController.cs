@@ -13,7 +13,7 @@ namespace ZALVERO.Net
         {
             SortedList Properties = Instance.GetProperties();
 
-            this.Class = HardwareClass.Controller;
+            this.Class = HardwareClass.CONTROLLER;
             this.Name = Instance.GetString("Name");
 
             if (Properties.ContainsKey("Manufacturer"))

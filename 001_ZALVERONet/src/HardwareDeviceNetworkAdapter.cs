@@ -17,7 +17,7 @@ namespace ZALVERO.Net
 			SortedList Properties = Instance.GetProperties();
 
 			// Assign device class
-			Class = HardwareClass.Video;
+			Class = HardwareClass.DEVICE;
 
 			// Assign device name
 			Name = Instance.GetString( "Description" );

@@ -14,7 +14,7 @@ namespace ZALVERO.Net
 		{
 			System.Collections.SortedList oProps = Instance.GetProperties();
 
-			Class = HardwareClass.Processor;
+			Class = HardwareClass.CORE;
 			Name = Instance.GetString("Tag");
 
 			if(oProps.ContainsKey("Capacity"))

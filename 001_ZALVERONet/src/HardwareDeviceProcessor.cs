@@ -15,7 +15,7 @@ namespace ZALVERO.Net
 		{
 			System.Collections.SortedList oProps = Instance.GetProperties();
 			
-			Class = HardwareClass.Processor;
+			Class = HardwareClass.CORE;
 			Name = Instance.GetString("DeviceID");
 
 			if(oProps.ContainsKey("ProcessorType"))

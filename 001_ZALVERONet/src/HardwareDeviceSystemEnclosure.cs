@@ -17,7 +17,7 @@ namespace ZALVERO.Net
 			SortedList Properties = Instance.GetProperties();
 
 			// Assign device class
-			Class = HardwareClass.Bus;
+			Class = HardwareClass.CORE;
 
 			// Assign device name
 			Name = Instance.GetString( "Tag" );

@@ -17,7 +17,7 @@ namespace ZALVERO.Net
 			SortedList Properties = Instance.GetProperties();
 
 			// Set device class
-			Class = HardwareClass.Video;
+			Class = HardwareClass.DEVICE;
 
 			// Set device name
 			Name = Instance.GetString( "Description" );

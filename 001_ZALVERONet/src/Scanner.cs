@@ -70,7 +70,7 @@ namespace ZALVERO.Net
 
 			//For each host, if it is not the loopback address, check it for connectivity
 			foreach (NIC nic in this.dev.NICs) {
-				if (nic.Type != NICTypeEnum.LOOPBACK) {
+				if (nic.Type != NICTypeEnum.Loopback) {
 					foreach (Host host in nic.Hosts) {
 						response = ICMP.SendRequest(host.Address, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ident, ref code, ref type, ref code1);
 						if (response != null && response.GetType() == ICMPType.EchoReply) {
@@ -162,23 +162,23 @@ namespace ZALVERO.Net
 			// up to 32, 33 to 64, 65 to 128, and above 128. Each branch then sends more probes and
 			// reads the fields written back.
 			if (ident <= 32) {
-                devType = DeviceTypeEnum.WIN_95;
+                devType = DeviceTypeEnum.WIN95;
 			}else if(ident <= 64){
 				dest = ICMPType.InformationRequest;
 				if (ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ident, ref code, ref type, ref code1) != null) {
-					devType = DeviceTypeEnum.UNIX_TRU64;
+					devType = DeviceTypeEnum.TRU64;
 				} else {
 					//Send an echo request with the code set to 1 and check whether it is returned
 					code = 1;
 					dest = ICMPType.EchoRequest;
 					if (ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ident, ref code, ref type, ref code1) != null) { 
-						if (code != 0) { devType = DeviceTypeEnum.UNIX_BSD; }else{ devType = DeviceTypeEnum.LINUX; }
+						if (code != 0) { devType = DeviceTypeEnum.BSD; }else{ devType = DeviceTypeEnum.LINUX; }
 					}
 				}
 			} else if(ident <= 128) {
 				dest = ICMPType.AddressMaskRequest;
 				if (ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ident, ref code, ref type, ref code1) != null) {
-					devType = DeviceTypeEnum.WIN_98;
+					devType = DeviceTypeEnum.WIN98;
 				} else {
 					dest = ICMPType.TimestampRequest;
 					if(ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ident, ref code, ref type, ref code1) != null) {
@@ -187,10 +187,10 @@ namespace ZALVERO.Net
 						type = 0x04;
 						dest = ICMPType.EchoRequest;
 						if(ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ident, ref code, ref type, ref code1) != null) {
-							if (type != 0) { devType = DeviceTypeEnum.NETGEAR; } else { devType = DeviceTypeEnum.WIN_2K; }
+							if (type != 0) { devType = DeviceTypeEnum.ROUTER; } else { devType = DeviceTypeEnum.WIN2K; }
 						}
 					} else {
-						devType = DeviceTypeEnum.WIN_NT;
+						devType = DeviceTypeEnum.WINNT;
 					}
 				}
 			} else {
@@ -202,7 +202,7 @@ namespace ZALVERO.Net
 					if(type != 0) {
 						dest = ICMPType.AddressMaskRequest;
 						if(ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ident, ref code, ref type, ref code1) != null) {
-							devType = DeviceTypeEnum.DRAYTEK;
+							devType = DeviceTypeEnum.ROUTER;
 						}
 					} else {
 						dest = ICMPType.AddressMaskRequest;
@@ -213,22 +213,22 @@ namespace ZALVERO.Net
 							dest = ICMPType.TimestampRequest;
 							if(ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ident, ref code, ref type, ref code1) != null) {
 								if (code1 != 0) {
-									devType = DeviceTypeEnum.UNIX_SOLARIS;
+									devType = DeviceTypeEnum.SOLARIS;
 								} else {
-									devType = DeviceTypeEnum.UNIX_OPENVMS;
+									devType = DeviceTypeEnum.OPENVMS;
 								}
 							} else {
-								devType = DeviceTypeEnum.UNIX_HPUX;
+								devType = DeviceTypeEnum.HPUX;
 							}
 						} else {
 							dest = ICMPType.InformationRequest;
 							if(ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ident, ref code, ref type, ref code1) != null) {
-								devType = DeviceTypeEnum.UNIX_AIX;
+								devType = DeviceTypeEnum.AIX;
 							} else {
 								code = 1;
 								dest = ICMPType.InformationRequest;
 								if (ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ident, ref code, ref type, ref code1) != null) {
-									if (code != 0) { devType = DeviceTypeEnum.UNIX_BSD; }
+									if (code != 0) { devType = DeviceTypeEnum.BSD; }
 								}
 							}
 						}
@@ -380,83 +380,83 @@ namespace ZALVERO.Net
 				// the first version string found wins. "CE", "98" and "95" are checked only when
 				// no version number matched.
 				if (descStr.IndexOf("5.0") != -1) {
-					if (snmpInfo == "workstation") { newDevType = DeviceTypeEnum.WIN_2K;	} else { newDevType = DeviceTypeEnum.WIN_2K_SERVER; }
+					if (snmpInfo == "workstation") { newDevType = DeviceTypeEnum.WIN2K;	} else { newDevType = DeviceTypeEnum.WIN2KServer; }
 				} else if (descStr.IndexOf("5.1") != -1 || descStr.IndexOf("5.2") != -1) {
-					if (snmpInfo == "workstation") { newDevType = DeviceTypeEnum.WIN_XP;	} else { newDevType = DeviceTypeEnum.WIN_2K_3_SERVER; }
+					if (snmpInfo == "workstation") { newDevType = DeviceTypeEnum.WINXP;	} else { newDevType = DeviceTypeEnum.WINXPServer; }
 				} else if (descStr.IndexOf("4.0") != -1) {
-					if (snmpInfo == "workstation") { newDevType = DeviceTypeEnum.WIN_NT; }  else { newDevType = DeviceTypeEnum.WIN_NT_SERVER; }
+					if (snmpInfo == "workstation") { newDevType = DeviceTypeEnum.WINNT; }  else { newDevType = DeviceTypeEnum.WINNTServer; }
 				} else if (descStr.IndexOf("CE") != -1) {
-					newDevType = DeviceTypeEnum.WIN_CE;
+					newDevType = DeviceTypeEnum.WINCE;
 				} else if (descStr.IndexOf("98") != -1) {
-					newDevType = DeviceTypeEnum.WIN_98;
+					newDevType = DeviceTypeEnum.WIN98;
 				} else if (descStr.IndexOf("95") != -1) {
-					newDevType = DeviceTypeEnum.WIN_95;
+					newDevType = DeviceTypeEnum.WIN95;
 				}
 
 			} else if (descStr.IndexOf("HUB") != -1 || descStr.IndexOf("HPJ2603A") != -1) {
-				newDevType = DeviceTypeEnum.CISCO_HUB;
+				newDevType = DeviceTypeEnum.HUB;
 			} else if (descStr.IndexOf("AIX") != -1) {
-				newDevType = DeviceTypeEnum.UNIX_AIX;
+				newDevType = DeviceTypeEnum.AIX;
 			} else if (descStr.IndexOf("BSD") != -1) {
-				newDevType = DeviceTypeEnum.UNIX_BSD;
+				newDevType = DeviceTypeEnum.BSD;
 			} else if (descStr.IndexOf("HP-UX") != -1) {
-				newDevType = DeviceTypeEnum.UNIX_HPUX;
+				newDevType = DeviceTypeEnum.HPUX;
 			} else if (descStr.IndexOf("VMS") != -1) {
-				newDevType = DeviceTypeEnum.UNIX_OPENVMS;
+				newDevType = DeviceTypeEnum.OPENVMS;
 			} else if (descStr.IndexOf("TRU64") != -1) {
-				newDevType = DeviceTypeEnum.UNIX_TRU64;
+				newDevType = DeviceTypeEnum.TRU64;
 			} else if (descStr.IndexOf("SWITCH") != -1) {
-				newDevType = DeviceTypeEnum.CISCO_SWITCH;
+				newDevType = DeviceTypeEnum.SWITCH;
 			} else if (descStr.IndexOf("CISCO") != -1 || descStr.IndexOf("ROUTE") != -1) {
-				newDevType = DeviceTypeEnum.CISCO_ROUTER;
+				newDevType = DeviceTypeEnum.ROUTER;
 			} else if (descStr.IndexOf("BASE STATION") != -1) {
-				newDevType = DeviceTypeEnum.APPLE_BASESTATION;
+				newDevType = DeviceTypeEnum.BRIDGE;
 			} else if (descStr.IndexOf("BROTHER") != -1) {
-				newDevType = DeviceTypeEnum.PRINT_GENERIC;
+				newDevType = DeviceTypeEnum.PRINTER;
 			} else if (descStr.IndexOf("LINUX") != -1) {
 				newDevType = DeviceTypeEnum.LINUX;
 			} else if (descStr.IndexOf("XEROX") != -1) {
-				newDevType = DeviceTypeEnum.PRINT_GENERIC;
+				newDevType = DeviceTypeEnum.PRINTER;
 			} else if (descStr.IndexOf("DARWIN") != -1) {
-				newDevType = DeviceTypeEnum.APPLE_DARWIN;
+				newDevType = DeviceTypeEnum.OSX;
 			} else if (descStr.IndexOf("MACINTOSH") != -1) {
-				newDevType = DeviceTypeEnum.APPLE_MACOS;
+				newDevType = DeviceTypeEnum.APPLE;
 			} else if (descStr.IndexOf("DIGITAL") != -1 || descStr.IndexOf("DEC") != -1) {
-				newDevType = DeviceTypeEnum.UNIX_DEC;
+				newDevType = DeviceTypeEnum.DIGITAL;
 			} else if (descStr.IndexOf("LANTRONIX") != -1 || (descStr.IndexOf("XPL") != -1 && descStr.IndexOf("EXPLORA") != -1) || (descStr.IndexOf("MCX") != -1 || descStr.IndexOf("NCD") != -1)) {
-				newDevType = DeviceTypeEnum.NT_TERM_SERVER;
+				newDevType = DeviceTypeEnum.THINCLIENT;
 			} else if (descStr.IndexOf("SOLARIS") != -1) {
-				newDevType = DeviceTypeEnum.UNIX_SOLARIS;
+				newDevType = DeviceTypeEnum.SOLARIS;
 			} else if (descStr.IndexOf("JAVA") != -1) {
-				newDevType = DeviceTypeEnum.NET_SUN_JAVA_WEBCAM;
+				newDevType = DeviceTypeEnum.JavaVM;
 			} else if (descStr.IndexOf("SUN") != -1) {
-				newDevType = DeviceTypeEnum.NET_SUN_OTHER;
+				newDevType = DeviceTypeEnum.SunOS;
 			} else if (descStr.IndexOf("JETDIRECT") != -1 || descStr.IndexOf("SUPERSCRIPT") != -1 || descStr.IndexOf("LEXMARK") != -1 || descStr.IndexOf("CANON") != -1 || descStr.IndexOf("EPSON") != -1) {
-				newDevType = DeviceTypeEnum.PRINT_GENERIC;
+				newDevType = DeviceTypeEnum.PRINTER;
 			} else if (descStr.IndexOf("PRINT") != -1 || descStr.IndexOf("COPIER") != -1) {
-				newDevType = DeviceTypeEnum.PRINT_GENERIC;
+				newDevType = DeviceTypeEnum.PRINTER;
 			} else if (descStr.IndexOf("VXWORKS") != -1) {
-				newDevType = DeviceTypeEnum.NET_VXWORKS;
+				newDevType = DeviceTypeEnum.VxWorks;
 			} else if (descStr.IndexOf("SUPERSTACK") != -1) {
-				newDevType = DeviceTypeEnum.CISCO_SWITCH;
+				newDevType = DeviceTypeEnum.SWITCH;
 			} else if (descStr.IndexOf("IRIX") != -1) {
-				newDevType = DeviceTypeEnum.UNIX_IRIX;
+				newDevType = DeviceTypeEnum.IRIX;
 			} else if (descStr.IndexOf("MPE") != -1) {
-				newDevType = DeviceTypeEnum.UNIX_HPMPE;
+				newDevType = DeviceTypeEnum.HPMPE;
 			} else if (descStr.IndexOf("IP TELEPHONE") != -1) {
-				newDevType = DeviceTypeEnum.CISCO_IPPHONE;
+				newDevType = DeviceTypeEnum.IPPHONE;
 			} else if (descStr.IndexOf("POWERCONNECT") != -1) {
-				newDevType = DeviceTypeEnum.CISCO_SWITCH;	//Its actually a Dell ONLY with Broadcom OEm parts
+				newDevType = DeviceTypeEnum.SWITCH;	//Its actually a Dell ONLY with Broadcom OEm parts
 			} else if (descStr.IndexOf("GATOR") != -1) {
-				newDevType = DeviceTypeEnum.APPLE_BASESTATION;
+				newDevType = DeviceTypeEnum.BRIDGE;
 			} else {
 				// This is the fallback for a description that matches no keyword. The forwarding
 				// check below can still change it.
-				newDevType = DeviceTypeEnum.NETWORKED_DEVICE;
+				newDevType = DeviceTypeEnum.GENERICSNMP;
 			}
 			// A device that forwards IP packets and has no more specific type is classed as a
 			// router.
-			if (dev.Forwarder) { if (newDevType == DeviceTypeEnum.NETWORKED_DEVICE || newDevType == DeviceTypeEnum.UNKNOWN) newDevType = DeviceTypeEnum.CISCO_ROUTER; };
+			if (dev.Forwarder) { if (newDevType == DeviceTypeEnum.GENERICSNMP || newDevType == DeviceTypeEnum.UNKNOWN) newDevType = DeviceTypeEnum.ROUTER; };
 			
 			//if changed, flag for update
 			if (newDevType != dev.ActualType) updated = true;
@@ -486,188 +486,188 @@ namespace ZALVERO.Net
 			// OSType values not listed here leave the type as UNKNOWN.
 			switch((ushort)instance["OSType"]) {
 				case 2:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.APPLE_MACOS;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.APPLE;
 					break;
 				case 5:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.WIN_NT;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.WINNT;
 					break;
 				case 6:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.UNIX_TRU64;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.TRU64;
 					break;
 				case 7:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.UNIX_OPENVMS;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.OPENVMS;
 					break;
 				case 8:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.UNIX_HPUX;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.HPUX;
 					break;
 				case 9:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.UNIX_AIX;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.AIX;
 					break;
 				case 3:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.HALASO;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.ATTUNIX;
 					break;
 				case 4:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.NEXT;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.DGUX;
 					break;
 				case 10:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.DOLPHIN;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.MVS;
 					break;
 				case 11:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.VSLIB;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.OS400;
 					break;
 				case 46:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.SUN_OS;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.MACHKernel;
 					break;
 				case 47:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.ANDROS_OS;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.Inferno;
 					break;
 				case 48:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.LOCUX_OS;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.QNX;
 					break;
 				case 44:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.LIMBO_OS;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.GNUHurd;
 					break;
 				case 49:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.NIXPU;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.EPOC;
 					break;
 				case 50:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.OPENBSD;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.IxWorks;
 					break;
 				case 51:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.NET_VXWORKS;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.VxWorks;
 					break;
 				case 52:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.FREEBSD;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.MiNT;
 					break;
 				case 53:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.OPENSUSE;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.BeOS;
 					break;
 				case 54:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.UNIX_HPMPE;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.HPMPE;
 					break;
 				case 55:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.NEXTSTEP;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.NextStep;
 					break;
 				case 56:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.PALM_OS;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.PalmPilot;
 					break;
 				case 57:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.RHAPSODY;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.Rhapsody;
 					break;
 				case 12:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.MACOSX;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.OS2;
 					break;
 				case 13:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.NET_SUN_JAVA_WEBCAM;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.JavaVM;
 					break;
 				case 14:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.XSERVE;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.MSDOS;
 					break;
 				case 15:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.TIGER;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.WIN3x;
 					break;
 				case 30:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.NET_SUN_OTHER;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.SunOS;
 					break;
 				case 31:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.SUNOS;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.U6000;
 					break;
 				case 32:
 					newDevType = ZALVERO.Objects.DeviceTypeEnum.IRIX;
 					break;
 				case 37:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.DARWIN;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.Lynx;
 					break;
 				case 38:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.TRUE64;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.XENIX;
 					break;
 				case 39:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.VM_ESA;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.VMESA;
 					break;
 				case 40:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.DECUNX;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.InteractiveUNIX;
 					break;
 				case 33:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.HPUX10;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.TandemNSK;
 					break;
 				case 34:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.HPUX11;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.TandemNT;
 					break;
 				case 35:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.SCO;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.BS2000;
 					break;
 				case 22:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.TRU64_4;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.OSF;
 					break;
 				case 23:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.TRU64_5;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.DCOS;
 					break;
 				case 24:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.OPENVMS_V6;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.ReliantUNIX;
 					break;
 				case 25:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.OPENVMS_V7;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.SCOUnixWare;
 					break;
 				case 26:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.OPENVMS_V8;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.SCOOpenServer;
 					break;
 				case 27:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.HPUX_V10;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.Sequent;
 					break;
 				case 28:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.UNIX_IRIX;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.IRIX;
 					break;
 				case 19:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.WIN_CE;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.WINCE;
 					break;
 				case 20:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.AIX_V5;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.NCR3000;
 					break;
 				case 16:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.WIN_95;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.WIN95;
 					break;
 				case 17:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.WIN_98;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.WIN98;
 					break;
 				case 18:
 					// Caption substrings decide the Windows flavour. "XP" is tested first, and
 					// "2000" is tested before "2003" and before the generic "Server" test.
 					if(((string)instance["Caption"]).IndexOf("XP") != -1) {
-						newDevType = DeviceTypeEnum.WIN_XP;
+						newDevType = DeviceTypeEnum.WINXP;
 					} else if (((string)instance["Caption"]).IndexOf("2000") != -1) {
 						if (((string)instance["Caption"]).IndexOf("Server") != -1) {
-							newDevType = DeviceTypeEnum.WIN_2K_SERVER;
+							newDevType = DeviceTypeEnum.WIN2KServer;
 						} else {
-							newDevType = DeviceTypeEnum.WIN_2K;
+							newDevType = DeviceTypeEnum.WIN2K;
 						}
 					} else if (((string)instance["Caption"]).IndexOf("2003") != -1) {
-						newDevType = DeviceTypeEnum.WIN_2K_3_SERVER;
+						newDevType = DeviceTypeEnum.WINXPServer;
 					} else if (((string)instance["Caption"]).IndexOf("Server") != -1) {
-						newDevType = DeviceTypeEnum.WIN_NT_SERVER;
+						newDevType = DeviceTypeEnum.WINNTServer;
 					} else {
-						newDevType = DeviceTypeEnum.WIN_NT;
+						newDevType = DeviceTypeEnum.WINNT;
 					}
 					break;
 				case 21:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.WIN_ME;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.WINME;
 					break;
 				case 29:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.UNIX_SOLARIS;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.SOLARIS;
 					break;
 				case 36:
 					newDevType = ZALVERO.Objects.DeviceTypeEnum.LINUX;
 					break;
 				case 41:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.UNIX_BSD;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.BSD;
 					break;
 				case 42:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.UNIX_BSD;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.BSD;
 					break;
 				case 43:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.UNIX_BSD;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.BSD;
 					break;
 				case 45:
-					newDevType = ZALVERO.Objects.DeviceTypeEnum.APPLE_MACOS;
+					newDevType = ZALVERO.Objects.DeviceTypeEnum.APPLE;
 					break;
 			}
 
@@ -714,7 +714,7 @@ namespace ZALVERO.Net
 				// < linux / bsd / unix / print / cisco > 
 				// This is a cisco device, Solaris box or smart printer
 				if (this.dev.NICs.Length > 8 && this.dev.ActualType == Objects.DeviceTypeEnum.UNKNOWN) {
-					this.dev.ActualType = Objects.DeviceTypeEnum.CISCO_SWITCH;
+					this.dev.ActualType = Objects.DeviceTypeEnum.SWITCH;
 					updated = true;
 				}
 
@@ -827,7 +827,7 @@ namespace ZALVERO.Net
 				nics[i] = new Objects.NIC((long)adapters[i].GetUInt("Index"));
 				// WMI gives no interface type, speed or status here, so fixed values stand in:
 				// OTHER, 0 and UP.
-				nics[i].Type = ZALVERO.Objects.NICTypeEnum.OTHER;
+				nics[i].Type = ZALVERO.Objects.NICTypeEnum.Other;
 				nics[i].OperStatus = ZALVERO.Objects.NICStatusEnum.UP;
 				nics[i].Description = adapters[i].GetString("Description");
 				nics[i].MACAddress = adapters[i].GetString("MACAddress");

@@ -148,10 +148,8 @@ namespace ZALVERO.Objects {
 			myEnumerator = this.Devices.GetEnumerator();
 			while(myEnumerator.MoveNext()) {
 				Device d = (Device)myEnumerator.Current;
+                d.Associations = new ArrayList();
                 foreach(NIC n in d.NICs) {
-                    // Associations is reset per NIC, so only the last NIC's networks remain on the
-                    // device.
-                    d.Associations = new ArrayList();
                     if(n.Type != NICTypeEnum.Loopback) {
                         foreach(Host h in n.Hosts) {
                             enumi = this.Networks.GetEnumerator();
