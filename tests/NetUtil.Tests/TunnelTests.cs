@@ -1,0 +1,134 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+
+namespace NetUtil.Tests;
+
+public class TunnelTests
+{
+    private static async Task AssertRoundTripsAsync(int port, int connections, int size)
+    {
+        var payloads = Enumerable.Range(0, connections).Select(_ => RandomNumberGenerator.GetBytes(size)).ToArray();
+        var echoed = await Task.WhenAll(payloads.Select(x => Harness.RoundTripAsync(port, x)));
+        for (var n = 0; n < connections; n++)
+        {
+            Assert.Equal(payloads[n], echoed[n]);
+        }
+    }
+
+    [Fact]
+    public async Task ServerStartRefusesBadConfigsWithTheirMessage()
+    {
+        var folder = Directory.CreateTempSubdirectory("netutil-").FullName;
+        var path = Path.Combine(folder, "server.json");
+        await File.WriteAllTextAsync(path, """
+            { "AdminUsername": "admin", "AdminPassword": "pw",
+              "Routes": [ { "Name": "web", "ApiKey": "k1", "RemotePort": 8080 }, { "Name": "Web", "ApiKey": "k2", "RemotePort": 8081 } ] }
+            """);
+        var program = Process.Start(new ProcessStartInfo("dotnet", [typeof(TunnelServer).Assembly.Location, "server", path]) { RedirectStandardError = true })!;
+        var error = await program.StandardError.ReadToEndAsync();
+        await program.WaitForExitAsync();
+        Assert.Equal(1, program.ExitCode);
+        Assert.Equal("Duplicate route name: web", error.Trim());
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public async Task ServerListensOnControlUdpAndRoutePortsByBindMode()
+    {
+        await using var harness = new Harness();
+        var loopback = Harness.Route("private", "key-private", TunnelTransportMode.Tcp);
+        var open = Harness.Route("public", "key-public", TunnelTransportMode.Tcp, BindMode.Public);
+        var server = await harness.StartServerAsync(harness.NewServerConfig(loopback, open));
+        Assert.Equal(harness.UdpPort, server.UdpPort);
+        Assert.True(Harness.CanConnect(loopback.RemotePort));
+        var own = NetworkInterface.GetAllNetworkInterfaces().SelectMany(x => x.GetIPProperties().UnicastAddresses)
+            .Select(x => x.Address).First(x => x.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(x));
+        Assert.False(Harness.CanConnect(loopback.RemotePort, own));
+        Assert.True(Harness.CanConnect(open.RemotePort, own));
+    }
+
+    [Fact]
+    public async Task LegacyClientConnectsAndReconnectsAfterServerRestart()
+    {
+        await using var harness = new Harness();
+        var route = Harness.Route("web", "legacy-token", TunnelTransportMode.Tcp);
+        await harness.StartServerAsync(harness.NewServerConfig(route));
+        await harness.StartClientAsync($$"""
+            { "ServerHost": "127.0.0.1", "ServerPort": {{harness.ControlPort}}, "UdpServerPort": {{harness.UdpPort}},
+              "Token": "legacy-token", "LocalPort": {{harness.EchoPort}}, "ReconnectDelayMs": 100 }
+            """);
+        await harness.WaitForClientAsync("legacy-token");
+        await AssertRoundTripsAsync(route.RemotePort, 1, 1000);
+
+        harness.Server!.Dispose();
+        await harness.StartServerAsync(harness.SavedServerConfig());
+        await harness.WaitForClientAsync("legacy-token");
+        await AssertRoundTripsAsync(route.RemotePort, 1, 1000);
+    }
+
+    [Fact]
+    public async Task TcpRouteCarriesConcurrentConnectionsAndSavesCounters()
+    {
+        await using var harness = new Harness();
+        var route = Harness.Route("web", "key-web", TunnelTransportMode.Tcp);
+        await harness.StartServerAsync(harness.NewServerConfig(route));
+        await harness.StartClientAsync(new ClientConfig { Tunnels = [harness.Tunnel("key-web")] });
+        await harness.WaitForClientAsync("key-web");
+        await AssertRoundTripsAsync(route.RemotePort, 8, 300_000);
+
+        await Harness.WaitUntilAsync(() => harness.SavedServerConfig().Routes[0] is { TcpConnectionsStarted: 8, UploadBytes: 2_400_000, DownloadBytes: 2_400_000 });
+        Assert.Equal(0, harness.SavedServerConfig().Routes[0].UdpConnectionsStarted);
+    }
+
+    [Fact]
+    public async Task TcpUdpRouteCarriesConnectionsOverUdp()
+    {
+        await using var harness = new Harness();
+        var route = Harness.Route("web", "key-web", TunnelTransportMode.TcpUdp);
+        await harness.StartServerAsync(harness.NewServerConfig(route));
+        await harness.StartClientAsync(new ClientConfig { Tunnels = [harness.Tunnel("key-web")] });
+        await harness.WaitForClientAsync("key-web");
+        await AssertRoundTripsAsync(route.RemotePort, 4, 1_000_000);
+
+        await Harness.WaitUntilAsync(() => harness.SavedServerConfig().Routes[0] is { UdpConnectionsStarted: 4, UploadBytes: 4_000_000, DownloadBytes: 4_000_000 });
+        Assert.Equal(0, harness.SavedServerConfig().Routes[0].TcpConnectionsStarted);
+    }
+
+    [Fact]
+    public async Task TcpUdpRouteFallsBackToTcpWhenTheHelloFails()
+    {
+        await using var harness = new Harness();
+        var route = Harness.Route("web", "key-web", TunnelTransportMode.TcpUdp);
+        await harness.StartServerAsync(harness.NewServerConfig(route));
+        var tunnel = harness.Tunnel("key-web");
+        tunnel.UdpServerPort = Harness.FreePort(SocketType.Dgram);
+        await harness.StartClientAsync(new ClientConfig { Tunnels = [tunnel] });
+        await harness.WaitForClientAsync("key-web");
+        await AssertRoundTripsAsync(route.RemotePort, 1, 10_000);
+
+        // UDP is no longer offered, so the next connection goes over TCP without waiting for a hello.
+        var watch = Stopwatch.StartNew();
+        await AssertRoundTripsAsync(route.RemotePort, 1, 10_000);
+        Assert.True(watch.ElapsedMilliseconds < 600, $"took {watch.ElapsedMilliseconds} ms");
+        await Harness.WaitUntilAsync(() => harness.SavedServerConfig().Routes[0] is { TcpConnectionsStarted: 2, UdpConnectionsStarted: 0 });
+    }
+
+    [Fact]
+    public async Task TlsClientReachesTheServerThroughTls()
+    {
+        await using var harness = new Harness();
+        var route = Harness.Route("web", "key-web", TunnelTransportMode.Tcp);
+        await harness.StartServerAsync(harness.NewServerConfig(route));
+        var tunnel = harness.Tunnel("key-web");
+        tunnel.ServerPort = harness.StartTlsFront("netutil.test");
+        tunnel.UseTls = true;
+        tunnel.TlsServerName = "netutil.test";
+        await harness.StartClientProcessAsync(new ClientConfig { Tunnels = [tunnel] }, "SSL_CERT_FILE", harness.TrustedCertificatesPath);
+        await harness.WaitForClientAsync("key-web");
+        await harness.WaitForClientAsync("key-web");
+        await AssertRoundTripsAsync(route.RemotePort, 2, 100_000);
+    }
+}

@@ -1,0 +1,75 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Threading.Channels;
+
+namespace NetUtil.Tests;
+
+public class UdpStreamTunnelTests
+{
+    /// <summary>One end of an in-memory datagram link that drops every fifth packet it sends.</summary>
+    private sealed class LossyPeer(Channel<byte[]> inbox, Channel<byte[]> outbox) : IUdpPacketPeer
+    {
+        private int _sent;
+
+        public ValueTask SendAsync(byte[] packet, CancellationToken cancellationToken)
+        {
+            if (++_sent % 5 != 0) outbox.Writer.TryWrite(packet);
+            return ValueTask.CompletedTask;
+        }
+
+        public ValueTask<byte[]> ReceiveAsync(CancellationToken cancellationToken) => inbox.Reader.ReadAsync(cancellationToken);
+
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+
+    private static async Task<(Socket Outer, NetworkStream Inner)> SocketPairAsync()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var outer = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        await outer.ConnectAsync(listener.LocalEndpoint);
+        return (outer, new NetworkStream(await listener.AcceptSocketAsync(), ownsSocket: true));
+    }
+
+    [Fact]
+    public async Task StreamArrivesWholeInOrderDespiteLossAndForgedPackets()
+    {
+        var toB = Channel.CreateUnbounded<byte[]>();
+        var toA = Channel.CreateUnbounded<byte[]>();
+        var sessionId = Guid.NewGuid();
+        var key = UdpStreamTunnel.GenerateSessionKey();
+        var (outerA, innerA) = await SocketPairAsync();
+        var (outerB, innerB) = await SocketPairAsync();
+        var peerA = new LossyPeer(toA, toB);
+        var peerB = new LossyPeer(toB, toA);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+
+        var server = UdpStreamTunnel.AcceptServerHandshakeAsync(peerB, sessionId, key, TimeSpan.FromSeconds(5), timeout.Token);
+        Assert.True(await UdpStreamTunnel.ConnectClientHandshakeAsync(peerA, sessionId, key, TimeSpan.FromSeconds(5), timeout.Token));
+        Assert.True(await server);
+
+        // A datagram of this session under another key must be ignored, not delivered.
+        var forged = new byte[60];
+        forged[0] = 0x4E;
+        sessionId.TryWriteBytes(forged.AsSpan(1, 16));
+        forged[17] = 3;
+        toB.Writer.TryWrite(forged);
+
+        long sentA = 0, receivedB = 0;
+        var pumpA = UdpStreamTunnel.PumpAsync(innerA, peerA, sessionId, key, timeout.Token, x => sentA += x, _ => { });
+        var pumpB = UdpStreamTunnel.PumpAsync(innerB, peerB, sessionId, key, timeout.Token, _ => { }, x => receivedB += x);
+        var data = RandomNumberGenerator.GetBytes(2_000_000);
+        await outerA.SendAsync(data);
+        outerA.Shutdown(SocketShutdown.Send);
+
+        var received = new MemoryStream();
+        var reading = new NetworkStream(outerB).CopyToAsync(received, timeout.Token);
+        await Task.WhenAll(pumpA, pumpB);
+        innerB.Dispose();
+        await reading;
+        Assert.Equal(data, received.ToArray());
+        Assert.Equal(data.Length, sentA);
+        Assert.Equal(data.Length, receivedB);
+    }
+}
