@@ -14,6 +14,9 @@ internal static class Protocol
     public const byte WorkerHello = 2;
     public const byte HelloAccepted = 3;
     public const byte HelloRejected = 4;
+    public const byte P2pTargetHello = 5;
+    public const byte P2pConnect = 6;
+    public const byte P2pOffer = 7;
     public const byte WorkerRequest = 10;
     // The worker messages, as RouteListener writes and reads them.
     public const byte AssignTunnel = 20;

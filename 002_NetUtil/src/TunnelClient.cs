@@ -7,7 +7,33 @@ namespace NetUtil;
 internal sealed class TunnelClient(ClientConfig config)
 {
     public Task RunAsync(CancellationToken cancellationToken)
-        => Task.WhenAll(config.GetTunnels().Select(x => new TunnelAgent(x).RunAsync(cancellationToken)));
+        => Task.WhenAll(config.GetTunnels().Select(x => new TunnelAgent(x).RunAsync(cancellationToken))
+            .Concat(config.GetP2pTargets().Select(x => new P2pTargetAgent(x).RunAsync(cancellationToken)))
+            .Concat(config.GetP2pListeners().Select(x => new P2pListenerAgent(x).RunAsync(cancellationToken))));
+
+    /// <summary>Runs a connection to the server again ReconnectDelayMs after each time it ends, until cancelled.</summary>
+    internal static async Task KeepConnectedAsync(ServerConnectionConfig server, Func<CancellationToken, Task> session, CancellationToken cancellationToken)
+    {
+        while (!cancellationToken.IsCancellationRequested)
+        {
+            try
+            {
+                await session(cancellationToken);
+            }
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
+            {
+                Console.WriteLine($"{server.Name}: {ex.Message}");
+            }
+
+            try
+            {
+                await Task.Delay(server.ReconnectDelayMs, cancellationToken);
+            }
+            catch (OperationCanceledException)
+            {
+            }
+        }
+    }
 
     /// <summary>Opens a TCP connection to the server, wrapped in TLS when the config asks for it.</summary>
     internal static async Task<(TcpClient Client, Stream Stream)> ConnectAsync(ServerConnectionConfig server, CancellationToken cancellationToken)
@@ -45,28 +71,8 @@ internal sealed class TunnelAgent(ClientTunnelConfig tunnel)
     private static readonly TimeSpan UdpHelloTimeout = TimeSpan.FromMilliseconds(700);
     private int _idleWorkers;
 
-    public async Task RunAsync(CancellationToken cancellationToken)
-    {
-        while (!cancellationToken.IsCancellationRequested)
-        {
-            try
-            {
-                await RunSessionAsync(cancellationToken);
-            }
-            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
-            {
-                Console.WriteLine($"Tunnel {tunnel.Name}: {ex.Message}");
-            }
-
-            try
-            {
-                await Task.Delay(tunnel.ReconnectDelayMs, cancellationToken);
-            }
-            catch (OperationCanceledException)
-            {
-            }
-        }
-    }
+    public Task RunAsync(CancellationToken cancellationToken)
+        => TunnelClient.KeepConnectedAsync(tunnel, RunSessionAsync, cancellationToken);
 
     private async Task RunSessionAsync(CancellationToken cancellationToken)
     {

@@ -26,8 +26,8 @@ internal sealed partial class TunnelServer
         _config.ManagementApiKeys.Count,
         _routes.Select(x => x.Snapshot()).ToList(),
         _sessions.Values.Select(x => x.Snapshot()).ToList(),
-        [],
-        new P2pCountersSnapshot(0, 0, 0));
+        P2pTargetSnapshots(),
+        P2pCounters());
 
     private void StartDashboard(CancellationToken cancellationToken)
     {

@@ -62,6 +62,7 @@ public class TunnelTests
             """);
         await harness.WaitForClientAsync("legacy-token");
         await AssertRoundTripsAsync(route.RemotePort, 1, 1000);
+        await Harness.WaitUntilAsync(() => harness.SavedServerConfig().Routes[0].TcpConnectionsStarted == 1);
 
         harness.Server!.Dispose();
         await harness.StartServerAsync(harness.SavedServerConfig());
@@ -79,8 +80,7 @@ public class TunnelTests
         await harness.WaitForClientAsync("key-web");
         await AssertRoundTripsAsync(route.RemotePort, 8, 300_000);
 
-        await Harness.WaitUntilAsync(() => harness.SavedServerConfig().Routes[0] is { TcpConnectionsStarted: 8, UploadBytes: 2_400_000, DownloadBytes: 2_400_000 });
-        Assert.Equal(0, harness.SavedServerConfig().Routes[0].UdpConnectionsStarted);
+        await Harness.WaitUntilAsync(() => harness.SavedServerConfig().Routes[0] is { TcpConnectionsStarted: 8, UdpConnectionsStarted: 0, UploadBytes: 2_400_000, DownloadBytes: 2_400_000 });
     }
 
     [Fact]
@@ -93,8 +93,7 @@ public class TunnelTests
         await harness.WaitForClientAsync("key-web");
         await AssertRoundTripsAsync(route.RemotePort, 4, 1_000_000);
 
-        await Harness.WaitUntilAsync(() => harness.SavedServerConfig().Routes[0] is { UdpConnectionsStarted: 4, UploadBytes: 4_000_000, DownloadBytes: 4_000_000 });
-        Assert.Equal(0, harness.SavedServerConfig().Routes[0].TcpConnectionsStarted);
+        await Harness.WaitUntilAsync(() => harness.SavedServerConfig().Routes[0] is { UdpConnectionsStarted: 4, TcpConnectionsStarted: 0, UploadBytes: 4_000_000, DownloadBytes: 4_000_000 });
     }
 
     [Fact]

@@ -7,14 +7,16 @@ namespace NetUtil.Tests;
 
 public class UdpStreamTunnelTests
 {
-    /// <summary>One end of an in-memory datagram link that drops every fifth packet it sends.</summary>
-    private sealed class LossyPeer(Channel<byte[]> inbox, Channel<byte[]> outbox) : IUdpPacketPeer
+    /// <summary>One end of an in-memory datagram link that drops a fifth of the packets it sends.</summary>
+    private sealed class LossyPeer(Channel<byte[]> inbox, Channel<byte[]> outbox, int seed) : IUdpPacketPeer
     {
-        private int _sent;
+        private readonly Random _loss = new(seed);
 
         public ValueTask SendAsync(byte[] packet, CancellationToken cancellationToken)
         {
-            if (++_sent % 5 != 0) outbox.Writer.TryWrite(packet);
+            bool lost;
+            lock (_loss) lost = _loss.Next(5) == 0;
+            if (!lost) outbox.Writer.TryWrite(packet);
             return ValueTask.CompletedTask;
         }
 
@@ -41,8 +43,8 @@ public class UdpStreamTunnelTests
         var key = UdpStreamTunnel.GenerateSessionKey();
         var (outerA, innerA) = await SocketPairAsync();
         var (outerB, innerB) = await SocketPairAsync();
-        var peerA = new LossyPeer(toA, toB);
-        var peerB = new LossyPeer(toB, toA);
+        var peerA = new LossyPeer(toA, toB, 1);
+        var peerB = new LossyPeer(toB, toA, 2);
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
 
         var server = UdpStreamTunnel.AcceptServerHandshakeAsync(peerB, sessionId, key, TimeSpan.FromSeconds(5), timeout.Token);
