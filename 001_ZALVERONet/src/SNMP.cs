@@ -264,7 +264,7 @@ namespace ZALVERO.Net {
 				int groups = 1;
 				while((arc >> (7 * groups)) != 0) groups++;
 				for(int g = groups - 1; g >= 0; g--)
-					s.WriteByte((byte)(((arc >> (7 * g)) & 0x7F) | (g > 0 ? 0x80 : 0)));
+					s.WriteByte((byte)((int)((arc >> (7 * g)) & 0x7F) | (g > 0 ? 0x80 : 0)));
 			}
 			return s.ToArray();
 		}
