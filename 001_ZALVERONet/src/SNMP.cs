@@ -289,15 +289,22 @@ namespace ZALVERO.Net {
 			return tag;
 		}
 
+		/// <summary>
+		/// The position of the first field (the request id) inside the message's PDU.
+		/// </summary>
+		private static int PduStart(byte[] data) {
+			int pos = 0, start, length;
+			ReadTlv(data, ref pos, out start, out length);
+			pos = start;
+			ReadTlv(data, ref pos, out start, out length);  // version
+			ReadTlv(data, ref pos, out start, out length);  // community
+			ReadTlv(data, ref pos, out start, out length);  // PDU
+			return start;
+		}
+
 		private static int ResponseId(byte[] data) {
 			try {
-				int pos = 0, start, length;
-				ReadTlv(data, ref pos, out start, out length);
-				pos = start;
-				ReadTlv(data, ref pos, out start, out length);  // version
-				ReadTlv(data, ref pos, out start, out length);  // community
-				ReadTlv(data, ref pos, out start, out length);  // PDU
-				pos = start;
+				int pos = PduStart(data), start, length;
 				ReadTlv(data, ref pos, out start, out length);
 				return (int)DecodeInteger(data, start, length);
 			} catch(Exception) {
@@ -306,13 +313,7 @@ namespace ZALVERO.Net {
 		}
 
 		private static object[] Decode(byte[] data) {
-			int pos = 0, start, length;
-			ReadTlv(data, ref pos, out start, out length);
-			pos = start;
-			ReadTlv(data, ref pos, out start, out length);  // version
-			ReadTlv(data, ref pos, out start, out length);  // community
-			ReadTlv(data, ref pos, out start, out length);  // PDU
-			pos = start;
+			int pos = PduStart(data), start, length;
 			ReadTlv(data, ref pos, out start, out length);  // request id
 			ReadTlv(data, ref pos, out start, out length);
 			long error = DecodeInteger(data, start, length);
