@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
 using NetUtil;
@@ -27,7 +28,7 @@ try
         await new TunnelClient(ClientConfig.Load(args[1])).RunAsync(stop.Token);
     }
 }
-catch (Exception ex) when (ex is InvalidOperationException or IOException or JsonException or SocketException)
+catch (Exception ex) when (ex is InvalidOperationException or IOException or JsonException or SocketException or HttpListenerException)
 {
     Console.Error.WriteLine(ex.Message);
     return 1;

@@ -6,10 +6,16 @@ namespace NetUtil;
 /// <summary>The client program: runs every tunnel of the config until cancelled.</summary>
 internal sealed class TunnelClient(ClientConfig config)
 {
-    public Task RunAsync(CancellationToken cancellationToken)
-        => Task.WhenAll(config.GetTunnels().Select(x => new TunnelAgent(x).RunAsync(cancellationToken))
+    public async Task RunAsync(CancellationToken cancellationToken)
+    {
+        var agents = config.GetTunnels().Select(x => new TunnelAgent(x).RunAsync(cancellationToken))
             .Concat(config.GetP2pTargets().Select(x => new P2pTargetAgent(x).RunAsync(cancellationToken)))
-            .Concat(config.GetP2pListeners().Select(x => new P2pListenerAgent(x).RunAsync(cancellationToken))));
+            .Concat(config.GetP2pListeners().Select(x => new P2pListenerAgent(x).RunAsync(cancellationToken)))
+            .ToList();
+        // Agents end only when cancelled, or when a P2P listener cannot listen: that ends the program.
+        await await Task.WhenAny(agents);
+        await Task.WhenAll(agents);
+    }
 
     /// <summary>Runs a connection to the server again ReconnectDelayMs after each time it ends, until cancelled.</summary>
     internal static async Task KeepConnectedAsync(ServerConnectionConfig server, Func<CancellationToken, Task> session, CancellationToken cancellationToken)
