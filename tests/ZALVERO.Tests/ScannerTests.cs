@@ -11,6 +11,7 @@ public class ScannerTests
         var device = new Device(new IPAddress(Hosts.Snmp));
         Assert.Equal(DeviceTypeEnum.UNKNOWN, device.ActualType);
         Assert.Equal(DeviceTypeEnum.UNKNOWN, device.FingerPrint);
+        Assert.Equal(DeviceTypeEnum.NORESPONSE, new Device(new IPAddress(Hosts.Router)).ActualType);
     }
 
     [Fact]
@@ -41,10 +42,11 @@ public class ScannerTests
     }
 
     [Fact]
-    public void TraceRouteToLocalHostHasNoRouters()
+    public void TraceRouteListsTheRoutersOnTheWay()
     {
-        var (_, scanner) = Hosts.Connect(Hosts.Snmp);
-        Assert.Empty(scanner.TraceRoute());
+        var (_, scanner) = Hosts.Connect(Hosts.Far);
+        Assert.Equal(new[] { Hosts.Router }, scanner.TraceRoute().Cast<IPAddress>().Select(x => x.ToString()));
+        Assert.Empty(Hosts.Connect(Hosts.Snmp).Item2.TraceRoute());
     }
 
     [Fact]
