@@ -96,7 +96,7 @@ internal sealed class P2pListenerAgent(P2pListenerConfig listener)
                     await using var peer = await UdpClientPeer.CreateAsync();
                     var ready = await P2pRendezvous.OpenPathAsync(peer, listener, sessionId, sessionKey, 1, cancellationToken)
                         && await UdpStreamTunnel.ConnectClientHandshakeAsync(peer, sessionId, sessionKey, P2pRendezvous.Timeout, cancellationToken);
-                    await Protocol.WriteByteAsync(stream, ready ? Protocol.TunnelUdpReady : Protocol.TunnelDeclined, cancellationToken);
+                    await Protocol.WriteByteAsync(stream, ready ? RouteListener.TunnelUdpReady : RouteListener.TunnelDeclined, cancellationToken);
                     if (ready)
                     {
                         await UdpStreamTunnel.PumpAsync(inbound.GetStream(), peer, sessionId, sessionKey, cancellationToken, _ => { }, _ => { });

@@ -18,11 +18,6 @@ internal static class Protocol
     public const byte P2pConnect = 6;
     public const byte P2pOffer = 7;
     public const byte WorkerRequest = 10;
-    // The worker messages, as RouteListener writes and reads them.
-    public const byte AssignTunnel = 20;
-    public const byte TunnelAccepted = 21;
-    public const byte TunnelDeclined = 22;
-    public const byte TunnelUdpReady = 23;
 
     public static async ValueTask WriteByteAsync(Stream stream, byte value, CancellationToken cancellationToken)
     {

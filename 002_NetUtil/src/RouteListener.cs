@@ -4,10 +4,10 @@ namespace NetUtil;
 
 internal sealed class RouteListener : IDisposable
 {
-    private const byte AssignTunnel = 20;
-    private const byte TunnelAccepted = 21;
-    private const byte TunnelDeclined = 22;
-    private const byte TunnelUdpReady = 23;
+    internal const byte AssignTunnel = 20;
+    internal const byte TunnelAccepted = 21;
+    internal const byte TunnelDeclined = 22;
+    internal const byte TunnelUdpReady = 23;
 
     private readonly TunnelServer _server;
     private readonly CancellationTokenSource _acceptCts = new();

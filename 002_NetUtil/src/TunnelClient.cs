@@ -148,7 +148,7 @@ internal sealed class TunnelAgent(ClientTunnelConfig tunnel)
                 await Protocol.WriteByteAsync(stream, Protocol.WorkerHello, cancellationToken);
                 await Protocol.WriteStringAsync(stream, tunnel.ApiKey, cancellationToken);
                 await Protocol.WriteStringAsync(stream, sessionId, cancellationToken);
-                if (await Protocol.ReadByteAsync(stream, cancellationToken) != Protocol.AssignTunnel)
+                if (await Protocol.ReadByteAsync(stream, cancellationToken) != RouteListener.AssignTunnel)
                 {
                     return;
                 }
@@ -191,7 +191,7 @@ internal sealed class TunnelAgent(ClientTunnelConfig tunnel)
         catch (SocketException ex)
         {
             Console.WriteLine($"Tunnel {tunnel.Name}: {tunnel.DestinationHost}:{tunnel.DestinationPort} unreachable: {ex.Message}");
-            await Protocol.WriteByteAsync(worker, Protocol.TunnelDeclined, cancellationToken);
+            await Protocol.WriteByteAsync(worker, RouteListener.TunnelDeclined, cancellationToken);
             return;
         }
 
@@ -202,13 +202,13 @@ internal sealed class TunnelAgent(ClientTunnelConfig tunnel)
             await using var peer = await UdpClientPeer.ConnectAsync(tunnel.ServerHost, tunnel.UdpServerPort);
             if (await UdpStreamTunnel.ConnectClientHandshakeAsync(peer, sessionId, sessionKey, UdpHelloTimeout, cancellationToken))
             {
-                await Protocol.WriteByteAsync(worker, Protocol.TunnelUdpReady, cancellationToken);
+                await Protocol.WriteByteAsync(worker, RouteListener.TunnelUdpReady, cancellationToken);
                 await UdpStreamTunnel.PumpAsync(destination.GetStream(), peer, sessionId, sessionKey, cancellationToken, _ => { }, _ => { });
                 return;
             }
         }
 
-        await Protocol.WriteByteAsync(worker, Protocol.TunnelAccepted, cancellationToken);
+        await Protocol.WriteByteAsync(worker, RouteListener.TunnelAccepted, cancellationToken);
         await TunnelPipe.PumpStreamsAsync(destination.GetStream(), worker, _ => { }, _ => { }, cancellationToken);
     }
 }

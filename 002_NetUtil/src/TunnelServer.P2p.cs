@@ -132,7 +132,7 @@ internal sealed partial class TunnelServer
                 // The listener reports whether the hello with the target succeeded.
                 using var resultCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                 resultCts.CancelAfter(P2pSessionLifetime);
-                established = await Protocol.ReadByteAsync(stream, resultCts.Token) == Protocol.TunnelUdpReady;
+                established = await Protocol.ReadByteAsync(stream, resultCts.Token) == RouteListener.TunnelUdpReady;
             }
             catch (Exception ex) when (ex is IOException or ObjectDisposedException or SocketException or OperationCanceledException)
             {
