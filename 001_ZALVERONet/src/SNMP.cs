@@ -94,7 +94,7 @@ namespace ZALVERO.Net {
 		}
 
 		public string GetPhysAddr(string Name) {
-			return BitConverter.ToString((byte[])Get(Name)).Replace('-', ':');
+			return Hex((byte[])Get(Name));
 		}
 
 		/// <summary>
@@ -152,10 +152,22 @@ namespace ZALVERO.Net {
 			return Internet + "." + path;
 		}
 
+		/// <summary>
+		/// An octet string as text, or as its bytes in hex (like a MAC address) when it is not
+		/// printable text, such as a binary DateAndTime.
+		/// </summary>
 		private static string Text(object value, Encoding encoding) {
-			if(value is byte[])
-				return encoding.GetString((byte[])value).TrimEnd('\0');
-			return value.ToString();
+			if(!(value is byte[]))
+				return value.ToString();
+			string text = encoding.GetString((byte[])value).TrimEnd('\0');
+			foreach(char c in text)
+				if(c == '\uFFFD' || (char.IsControl(c) && !char.IsWhiteSpace(c)))
+					return Hex((byte[])value);
+			return text;
+		}
+
+		private static string Hex(byte[] value) {
+			return BitConverter.ToString(value).Replace('-', ':');
 		}
 
 		private object Get(string Name) {

@@ -33,12 +33,16 @@ public class ScannerTests
     }
 
     [Fact]
-    public void FingerPrintClassesLoopbackByItsReplies()
+    public void FingerPrintClassesHostsByTheirReplies()
     {
         var (device, scanner) = Hosts.Connect(Hosts.Snmp);
         Assert.True(scanner.RefreshFingerPrint());
         Assert.Equal(DeviceTypeEnum.BSD, device.FingerPrint);
         Assert.Equal("Unknown", device.Description);
+        // The far host rejects information requests: a rejection is no reply (else TRU64).
+        var (far, farScanner) = Hosts.Connect(Hosts.Far);
+        farScanner.RefreshFingerPrint();
+        Assert.Equal(DeviceTypeEnum.BSD, far.FingerPrint);
     }
 
     [Fact]
@@ -88,10 +92,24 @@ public class ScannerTests
         Assert.Equal("0.0.0.0", host.Broadcast.ToString());
         var other = device.NICs.Where(n => n != lo).SelectMany(n => n.Hosts).First();
         Assert.Equal((other.Address.ToLong() | ~other.Mask.ToLong()) & 0xFFFFFFFFL, other.Broadcast.ToLong());
+        // snmpd keeps listing an interface that testhosts.sh removed and made again.
         var names = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces().Select(n => n.Name).Order();
-        Assert.Equal(names, device.NICs.Select(n => n.Description).Order());
-        Assert.Contains(device.NICs, n => n.Routes != null && n.Routes.Any(r => r.Destination.ToLong() == 0 && r.Type == RouteTypeEnum.Indirect));
+        Assert.Equal(names, device.NICs.Select(n => n.Description).Distinct().Order());
+        // snmpd serves ipRouteTable only once the machine has been up for two minutes.
+        for (var n = 0; n < 150 && RouteToFarNetwork(device) is null; n++)
+        {
+            Thread.Sleep(1000);
+            Assert.True(scanner.RefreshNICs());
+        }
+
+        var route = RouteToFarNetwork(device);
+        Assert.NotNull(route);
+        Assert.Equal(Hosts.Router, route.Gateway.ToString());
+        Assert.Equal(24, route.Mask.ToMask());
     }
+
+    private static Route RouteToFarNetwork(Device device) => device.NICs.Where(n => n.Description == "zalvero0" && n.Routes != null)
+        .SelectMany(n => n.Routes).FirstOrDefault(r => r.Destination.ToString() == "198.18.1.0" && r.Type == RouteTypeEnum.Indirect);
 
     [Fact]
     public void InterfacesViaWmiTakeOnlyIpEnabledAdapters()
@@ -115,7 +133,9 @@ public class ScannerTests
         var agent = System.Diagnostics.Process.GetProcessesByName("snmpd").First();
         var process = Assert.Single(device.Processes, p => p.ProcessID == agent.Id);
         Assert.Equal("snmpd", process.Name);
-        Assert.StartsWith("snmpd", Path.GetFileName(process.Exec));
+        // Exec is hrSWRunPath (argv[0]) and hrSWRunParameters joined as they come.
+        var argv = File.ReadAllText($"/proc/{agent.Id}/cmdline").TrimEnd('\0').Split('\0');
+        Assert.Equal(argv[0] + string.Join(" ", argv.Skip(1)), process.Exec);
         Assert.True(process.MemUse > 0);
     }
 
@@ -137,7 +157,9 @@ public class ScannerTests
     {
         var (device, scanner) = Hosts.Connect(Hosts.Snmp);
         Assert.True(scanner.RefreshSoftware());
-        Assert.Contains(device.Applications, a => a.Name.StartsWith("snmpd_"));
+        var snmpd = Assert.Single(device.Applications, a => a.Name.StartsWith("snmpd_"));
+        // hrSWInstalledDate is a binary DateAndTime: it comes back in hex.
+        Assert.Matches("^[0-9A-F]{2}(:[0-9A-F]{2}){7,10}$", snmpd.Date);
     }
 
     [Fact]

@@ -1,7 +1,8 @@
 #!/bin/sh
 # Test hosts for the ICMP tests, in network namespaces of their own (run as root):
 #   this machine 198.18.0.1 -- 198.18.0.2 router (forwards, ignores echo requests)
-#                               198.18.1.1 router -- 198.18.1.2 far host (answers echo requests)
+#                               198.18.1.1 router -- 198.18.1.2 far host (answers echo requests,
+#                                                     rejects information requests as unreachable)
 set -e
 ip netns del zalvero-router 2>/dev/null || true
 ip netns del zalvero-far 2>/dev/null || true
@@ -20,3 +21,4 @@ ip -n zalvero-far addr add 198.18.1.2/24 dev eth0
 ip -n zalvero-far link set eth0 up
 ip -n zalvero-far route add default via 198.18.1.1
 ip route replace 198.18.1.0/24 via 198.18.0.2
+ip netns exec zalvero-far nft 'add table ip zalvero; add chain ip zalvero input { type filter hook input priority 0; }; add rule ip zalvero input icmp type info-request reject with icmp type host-unreachable'
