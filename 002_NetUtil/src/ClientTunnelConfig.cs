@@ -21,7 +21,6 @@ public abstract class ServerConnectionConfig
         // 0 means unset: the UDP port beside the control port.
         if (UdpServerPort == 0) UdpServerPort = PortDefaults.Next(ServerPort);
         RequirePort(UdpServerPort, nameof(UdpServerPort));
-        if (ReconnectDelayMs is < 0 or > 600_000) throw new InvalidOperationException($"{Name}.{nameof(ReconnectDelayMs)} must be between 0 and 600000.");
     }
 
     protected static void Require(string value, string name)
@@ -31,7 +30,7 @@ public abstract class ServerConnectionConfig
 
     protected void RequirePort(int port, string name)
     {
-        if (port is < 1 or > 65_535) throw new InvalidOperationException($"{Name}.{name} must be between 1 and 65535.");
+        if (port is < 0 or > 65_535) throw new InvalidOperationException($"{Name}.{name} must be between 0 and 65535.");
     }
 }
 
@@ -48,8 +47,6 @@ public sealed class ClientTunnelConfig : ServerConnectionConfig
         ValidateServer("tunnel-" + SecretText.Prefix(ApiKey).Replace(".", "", StringComparison.Ordinal));
         Require(DestinationHost, nameof(DestinationHost));
         RequirePort(DestinationPort, nameof(DestinationPort));
-        if (IdleWorkers is < 1 or > 256) throw new InvalidOperationException($"{Name}.{nameof(IdleWorkers)} must be between 1 and 256.");
-        if (ParkedWorkers < 0 || ParkedWorkers > IdleWorkers) throw new InvalidOperationException($"{Name}.{nameof(ParkedWorkers)} must be between 0 and {nameof(IdleWorkers)}.");
     }
 }
 

@@ -5,19 +5,26 @@ using System.Text;
 namespace NetUtil;
 
 /// <summary>A P2P target: keeps a connection to the server and serves each session it is offered.</summary>
-internal sealed class P2pTargetAgent(P2pTargetConfig target)
+internal sealed class P2pTargetAgent
 {
+    private readonly P2pTargetConfig _target;
+
+    public P2pTargetAgent(P2pTargetConfig target)
+    {
+        _target = target;
+    }
+
     public Task RunAsync(CancellationToken cancellationToken)
-        => TunnelClient.KeepConnectedAsync(target, RunSessionAsync, cancellationToken);
+        => TunnelClient.KeepConnectedAsync(_target, RunSessionAsync, cancellationToken);
 
     private async Task RunSessionAsync(CancellationToken cancellationToken)
     {
-        var (client, stream) = await TunnelClient.ConnectAsync(target, cancellationToken);
+        var (client, stream) = await TunnelClient.ConnectAsync(_target, cancellationToken);
         using (client)
         await using (stream)
         {
-            await P2pRendezvous.HelloAsync(stream, Protocol.P2pTargetHello, target, cancellationToken);
-            Console.WriteLine($"P2P target {target.Name} connected to {target.ServerHost}:{target.ServerPort}");
+            await P2pRendezvous.HelloAsync(stream, Protocol.P2pTargetHello, _target, cancellationToken);
+            Console.WriteLine($"P2P target {_target.Name} connected to {_target.ServerHost}:{_target.ServerPort}");
             while (true)
             {
                 if (await Protocol.ReadByteAsync(stream, cancellationToken) != Protocol.P2pOffer)
@@ -36,16 +43,18 @@ internal sealed class P2pTargetAgent(P2pTargetConfig target)
     {
         try
         {
+            // The destination comes first: when it cannot be reached the listener's hello fails
+            // and it closes the caller's connection.
+            using var destination = new TcpClient { NoDelay = true };
+            await destination.ConnectAsync(_target.DestinationHost, _target.DestinationPort, cancellationToken);
             await using var peer = await UdpClientPeer.CreateAsync();
-            if (!await P2pRendezvous.OpenPathAsync(peer, target, sessionId, sessionKey, 0, cancellationToken)
+            if (!await P2pRendezvous.OpenPathAsync(peer, _target, sessionId, sessionKey, 0, cancellationToken)
                 || !await UdpStreamTunnel.AcceptServerHandshakeAsync(peer, sessionId, sessionKey, P2pRendezvous.Timeout, cancellationToken))
             {
-                Console.WriteLine($"P2P target {target.Name}: session {sessionId:N} did not complete");
+                Console.WriteLine($"P2P target {_target.Name}: session {sessionId:N} did not complete");
                 return;
             }
 
-            using var destination = new TcpClient { NoDelay = true };
-            await destination.ConnectAsync(target.DestinationHost, target.DestinationPort, cancellationToken);
             await UdpStreamTunnel.PumpAsync(destination.GetStream(), peer, sessionId, sessionKey, cancellationToken, _ => { }, _ => { });
         }
         catch (Exception ex) when (ex is IOException or SocketException or OperationCanceledException)
@@ -55,13 +64,20 @@ internal sealed class P2pTargetAgent(P2pTargetConfig target)
 }
 
 /// <summary>A P2P listener: each connection it accepts is carried to the target over a P2P session.</summary>
-internal sealed class P2pListenerAgent(P2pListenerConfig listener)
+internal sealed class P2pListenerAgent
 {
+    private readonly P2pListenerConfig _listener;
+
+    public P2pListenerAgent(P2pListenerConfig listener)
+    {
+        _listener = listener;
+    }
+
     public async Task RunAsync(CancellationToken cancellationToken)
     {
-        var socket = new TcpListener(IPAddress.Parse(listener.ListenHost), listener.ListenPort);
+        var socket = new TcpListener(IPAddress.Parse(_listener.ListenHost), _listener.ListenPort);
         socket.Start();
-        Console.WriteLine($"P2P listener {listener.Name} on {listener.ListenHost}:{listener.ListenPort}");
+        Console.WriteLine($"P2P listener {_listener.Name} on {_listener.ListenHost}:{_listener.ListenPort}");
         try
         {
             while (true)
@@ -86,15 +102,15 @@ internal sealed class P2pListenerAgent(P2pListenerConfig listener)
         {
             try
             {
-                var (client, stream) = await TunnelClient.ConnectAsync(listener, cancellationToken);
+                var (client, stream) = await TunnelClient.ConnectAsync(_listener, cancellationToken);
                 using (client)
                 await using (stream)
                 {
-                    await P2pRendezvous.HelloAsync(stream, Protocol.P2pConnect, listener, cancellationToken);
+                    await P2pRendezvous.HelloAsync(stream, Protocol.P2pConnect, _listener, cancellationToken);
                     var sessionId = Guid.ParseExact(await Protocol.ReadStringAsync(stream, cancellationToken), "N");
                     var sessionKey = Convert.FromBase64String(await Protocol.ReadStringAsync(stream, cancellationToken));
                     await using var peer = await UdpClientPeer.CreateAsync();
-                    var ready = await P2pRendezvous.OpenPathAsync(peer, listener, sessionId, sessionKey, 1, cancellationToken)
+                    var ready = await P2pRendezvous.OpenPathAsync(peer, _listener, sessionId, sessionKey, 1, cancellationToken)
                         && await UdpStreamTunnel.ConnectClientHandshakeAsync(peer, sessionId, sessionKey, P2pRendezvous.Timeout, cancellationToken);
                     await Protocol.WriteByteAsync(stream, ready ? RouteListener.TunnelUdpReady : RouteListener.TunnelDeclined, cancellationToken);
                     if (ready)
@@ -106,7 +122,7 @@ internal sealed class P2pListenerAgent(P2pListenerConfig listener)
             catch (Exception ex) when (ex is IOException or SocketException or InvalidOperationException or OperationCanceledException
                 or System.Security.Authentication.AuthenticationException)
             {
-                Console.WriteLine($"P2P listener {listener.Name}: {ex.Message}");
+                Console.WriteLine($"P2P listener {_listener.Name}: {ex.Message}");
             }
         }
     }

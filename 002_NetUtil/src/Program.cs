@@ -9,7 +9,8 @@ if (args.Length != 2 || args[0] is not ("server" or "client"))
     return 2;
 }
 
-using var stop = new CancellationTokenSource();
+// Not disposed: a second Ctrl+C may come while the program is ending.
+var stop = new CancellationTokenSource();
 Console.CancelKeyPress += (_, e) =>
 {
     e.Cancel = true;

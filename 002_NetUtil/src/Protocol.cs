@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Text;
 
@@ -55,40 +56,55 @@ internal static class Protocol
 
 internal static class TunnelPipe
 {
-    /// <summary>Copies both ways between two TCP connections until either side closes.</summary>
+    /// <summary>Copies both ways between two TCP connections until both directions have ended.</summary>
     public static Task PumpTcpPairAsync(TcpClient first, TcpClient second, Action<int> firstToSecond, Action<int> secondToFirst, CancellationToken cancellationToken)
         => PumpStreamsAsync(first.GetStream(), second.GetStream(), firstToSecond, secondToFirst, cancellationToken);
 
-    /// <summary>Copies both ways between two streams until either side closes, reporting each chunk's size.</summary>
+    /// <summary>
+    /// Copies both ways between two streams, reporting each chunk's size. The end of one direction
+    /// is passed on as the end of sending, and the other direction goes on until it ends too; an
+    /// error in either ends both.
+    /// </summary>
     public static async Task PumpStreamsAsync(Stream first, Stream second, Action<int> firstToSecond, Action<int> secondToFirst, CancellationToken cancellationToken)
     {
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        var forward = CopyAsync(first, second, firstToSecond, cts.Token);
-        var backward = CopyAsync(second, first, secondToFirst, cts.Token);
-        await Task.WhenAny(forward, backward).ConfigureAwait(false);
-        await cts.CancelAsync().ConfigureAwait(false);
-        try
+        await Task.WhenAll(CopyAsync(first, second, firstToSecond, cts), CopyAsync(second, first, secondToFirst, cts)).ConfigureAwait(false);
+    }
+
+    /// <summary>Tells the stream's far end that nothing more will be sent, while it may still send.</summary>
+    public static async Task ShutdownSendAsync(Stream stream)
+    {
+        if (stream is SslStream tls)
         {
-            await Task.WhenAll(forward, backward).ConfigureAwait(false);
+            await tls.ShutdownAsync().ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is IOException or ObjectDisposedException or SocketException or OperationCanceledException)
+        else if (stream is NetworkStream network)
         {
+            network.Socket.Shutdown(SocketShutdown.Send);
         }
     }
 
-    private static async Task CopyAsync(Stream source, Stream destination, Action<int> report, CancellationToken cancellationToken)
+    private static async Task CopyAsync(Stream source, Stream destination, Action<int> report, CancellationTokenSource cts)
     {
         var buffer = new byte[64 * 1024];
-        while (true)
+        try
         {
-            var read = await source.ReadAsync(buffer, cancellationToken).ConfigureAwait(false);
-            if (read == 0)
+            while (true)
             {
-                return;
-            }
+                var read = await source.ReadAsync(buffer, cts.Token).ConfigureAwait(false);
+                if (read == 0)
+                {
+                    await ShutdownSendAsync(destination).ConfigureAwait(false);
+                    return;
+                }
 
-            await destination.WriteAsync(buffer.AsMemory(0, read), cancellationToken).ConfigureAwait(false);
-            report(read);
+                await destination.WriteAsync(buffer.AsMemory(0, read), cts.Token).ConfigureAwait(false);
+                report(read);
+            }
+        }
+        catch (Exception ex) when (ex is IOException or ObjectDisposedException or SocketException or OperationCanceledException)
+        {
+            await cts.CancelAsync().ConfigureAwait(false);
         }
     }
 }

@@ -4,13 +4,20 @@ using System.Net.Sockets;
 namespace NetUtil;
 
 /// <summary>The client program: runs every tunnel of the config until cancelled.</summary>
-internal sealed class TunnelClient(ClientConfig config)
+internal sealed class TunnelClient
 {
+    private readonly ClientConfig _config;
+
+    public TunnelClient(ClientConfig config)
+    {
+        _config = config;
+    }
+
     public async Task RunAsync(CancellationToken cancellationToken)
     {
-        var agents = config.GetTunnels().Select(x => new TunnelAgent(x).RunAsync(cancellationToken))
-            .Concat(config.GetP2pTargets().Select(x => new P2pTargetAgent(x).RunAsync(cancellationToken)))
-            .Concat(config.GetP2pListeners().Select(x => new P2pListenerAgent(x).RunAsync(cancellationToken)))
+        var agents = _config.GetTunnels().Select(x => new TunnelAgent(x).RunAsync(cancellationToken))
+            .Concat(_config.GetP2pTargets().Select(x => new P2pTargetAgent(x).RunAsync(cancellationToken)))
+            .Concat(_config.GetP2pListeners().Select(x => new P2pListenerAgent(x).RunAsync(cancellationToken)))
             .ToList();
         // Agents end only when cancelled, or when a P2P listener cannot listen: that ends the program.
         await await Task.WhenAny(agents);
@@ -26,9 +33,10 @@ internal sealed class TunnelClient(ClientConfig config)
             {
                 await session(cancellationToken);
             }
-            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
+            catch (Exception ex)
             {
-                Console.WriteLine($"{server.Name}: {ex.Message}");
+                // Once cancelled, whatever the session ends with is only the stop.
+                if (!cancellationToken.IsCancellationRequested) Console.WriteLine($"{server.Name}: {ex.Message}");
             }
 
             try
@@ -72,17 +80,23 @@ internal sealed class TunnelClient(ClientConfig config)
 /// ParkedWorkers idle workers, opens more when the server asks (up to IdleWorkers), and connects
 /// again after ReconnectDelayMs when the server goes away.
 /// </summary>
-internal sealed class TunnelAgent(ClientTunnelConfig tunnel)
+internal sealed class TunnelAgent
 {
     private static readonly TimeSpan UdpHelloTimeout = TimeSpan.FromMilliseconds(700);
+    private readonly ClientTunnelConfig _tunnel;
     private int _idleWorkers;
 
+    public TunnelAgent(ClientTunnelConfig tunnel)
+    {
+        _tunnel = tunnel;
+    }
+
     public Task RunAsync(CancellationToken cancellationToken)
-        => TunnelClient.KeepConnectedAsync(tunnel, RunSessionAsync, cancellationToken);
+        => TunnelClient.KeepConnectedAsync(_tunnel, RunSessionAsync, cancellationToken);
 
     private async Task RunSessionAsync(CancellationToken cancellationToken)
     {
-        var (client, stream) = await TunnelClient.ConnectAsync(tunnel, cancellationToken);
+        var (client, stream) = await TunnelClient.ConnectAsync(_tunnel, cancellationToken);
         using var sessionCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         using (client)
         await using (stream)
@@ -90,16 +104,16 @@ internal sealed class TunnelAgent(ClientTunnelConfig tunnel)
             try
             {
                 await Protocol.WriteByteAsync(stream, Protocol.ControlHello, cancellationToken);
-                await Protocol.WriteStringAsync(stream, tunnel.ApiKey, cancellationToken);
-                await Protocol.WriteStringAsync(stream, tunnel.Name, cancellationToken);
+                await Protocol.WriteStringAsync(stream, _tunnel.ApiKey, cancellationToken);
+                await Protocol.WriteStringAsync(stream, _tunnel.Name, cancellationToken);
                 if (await Protocol.ReadByteAsync(stream, cancellationToken) != Protocol.HelloAccepted)
                 {
                     throw new InvalidOperationException("Server refused: " + await Protocol.ReadStringAsync(stream, cancellationToken));
                 }
 
                 var sessionId = await Protocol.ReadStringAsync(stream, cancellationToken);
-                Console.WriteLine($"Tunnel {tunnel.Name} connected to {tunnel.ServerHost}:{tunnel.ServerPort}");
-                OpenWorkers(tunnel.ParkedWorkers, sessionId, sessionCts.Token);
+                Console.WriteLine($"Tunnel {_tunnel.Name} connected to {_tunnel.ServerHost}:{_tunnel.ServerPort}");
+                OpenWorkers(_tunnel.ParkedWorkers, sessionId, sessionCts.Token);
                 while (true)
                 {
                     if (await Protocol.ReadByteAsync(stream, cancellationToken) != Protocol.WorkerRequest)
@@ -125,7 +139,7 @@ internal sealed class TunnelAgent(ClientTunnelConfig tunnel)
     {
         for (var n = 0; n < count; n++)
         {
-            if (Interlocked.Increment(ref _idleWorkers) > tunnel.IdleWorkers)
+            if (Interlocked.Increment(ref _idleWorkers) > _tunnel.IdleWorkers)
             {
                 Interlocked.Decrement(ref _idleWorkers);
                 return;
@@ -140,13 +154,13 @@ internal sealed class TunnelAgent(ClientTunnelConfig tunnel)
         var idle = true;
         try
         {
-            var (client, stream) = await TunnelClient.ConnectAsync(tunnel, cancellationToken);
+            var (client, stream) = await TunnelClient.ConnectAsync(_tunnel, cancellationToken);
             using (client)
             await using (stream)
             await using (cancellationToken.Register(client.Dispose))
             {
                 await Protocol.WriteByteAsync(stream, Protocol.WorkerHello, cancellationToken);
-                await Protocol.WriteStringAsync(stream, tunnel.ApiKey, cancellationToken);
+                await Protocol.WriteStringAsync(stream, _tunnel.ApiKey, cancellationToken);
                 await Protocol.WriteStringAsync(stream, sessionId, cancellationToken);
                 if (await Protocol.ReadByteAsync(stream, cancellationToken) != RouteListener.AssignTunnel)
                 {
@@ -154,7 +168,7 @@ internal sealed class TunnelAgent(ClientTunnelConfig tunnel)
                 }
 
                 idle = false;
-                if (Interlocked.Decrement(ref _idleWorkers) < tunnel.ParkedWorkers)
+                if (Interlocked.Decrement(ref _idleWorkers) < _tunnel.ParkedWorkers)
                 {
                     OpenWorkers(1, sessionId, cancellationToken);
                 }
@@ -179,18 +193,18 @@ internal sealed class TunnelAgent(ClientTunnelConfig tunnel)
     {
         await Protocol.ReadStringAsync(worker, cancellationToken);
         var mode = await Protocol.ReadStringAsync(worker, cancellationToken);
-        await Protocol.ReadStringAsync(worker, cancellationToken);
+        var udpPort = await Protocol.ReadStringAsync(worker, cancellationToken);
         var udpSessionId = await Protocol.ReadStringAsync(worker, cancellationToken);
         var udpSessionKey = await Protocol.ReadStringAsync(worker, cancellationToken);
 
         using var destination = new TcpClient { NoDelay = true };
         try
         {
-            await destination.ConnectAsync(tunnel.DestinationHost, tunnel.DestinationPort, cancellationToken);
+            await destination.ConnectAsync(_tunnel.DestinationHost, _tunnel.DestinationPort, cancellationToken);
         }
         catch (SocketException ex)
         {
-            Console.WriteLine($"Tunnel {tunnel.Name}: {tunnel.DestinationHost}:{tunnel.DestinationPort} unreachable: {ex.Message}");
+            Console.WriteLine($"Tunnel {_tunnel.Name}: {_tunnel.DestinationHost}:{_tunnel.DestinationPort} unreachable: {ex.Message}");
             await Protocol.WriteByteAsync(worker, RouteListener.TunnelDeclined, cancellationToken);
             return;
         }
@@ -199,7 +213,7 @@ internal sealed class TunnelAgent(ClientTunnelConfig tunnel)
         {
             var sessionId = Guid.ParseExact(udpSessionId, "N");
             var sessionKey = Convert.FromBase64String(udpSessionKey);
-            await using var peer = await UdpClientPeer.ConnectAsync(tunnel.ServerHost, tunnel.UdpServerPort);
+            await using var peer = await UdpClientPeer.ConnectAsync(_tunnel.ServerHost, int.Parse(udpPort));
             if (await UdpStreamTunnel.ConnectClientHandshakeAsync(peer, sessionId, sessionKey, UdpHelloTimeout, cancellationToken))
             {
                 await Protocol.WriteByteAsync(worker, RouteListener.TunnelUdpReady, cancellationToken);

@@ -52,30 +52,36 @@ internal sealed partial class TunnelServer
                 return;
             }
 
-            using var response = context.Response;
-            if (!IsAdmin(context.Request))
-            {
-                response.StatusCode = 401;
-                response.AddHeader("WWW-Authenticate", "Basic realm=\"NetUtil\"");
-                continue;
-            }
-
-            if (context.Request.HttpMethod != "GET" || context.Request.Url?.AbsolutePath != StatusPath)
-            {
-                response.StatusCode = 404;
-                continue;
-            }
-
-            var body = JsonSerializer.SerializeToUtf8Bytes(Status(), Json.Options);
-            response.ContentType = "application/json";
             try
             {
-                await response.OutputStream.WriteAsync(body, cancellationToken);
+                await ServeRequestAsync(context, cancellationToken);
             }
-            catch (Exception ex) when (ex is HttpListenerException or IOException or OperationCanceledException)
+            catch (Exception ex) when (ex is HttpListenerException or IOException or ObjectDisposedException or InvalidOperationException or OperationCanceledException)
             {
+                // A request that failed (HttpListener may already have answered it) ends alone.
             }
         }
+    }
+
+    private async Task ServeRequestAsync(HttpListenerContext context, CancellationToken cancellationToken)
+    {
+        using var response = context.Response;
+        if (!IsAdmin(context.Request))
+        {
+            response.StatusCode = 401;
+            response.AddHeader("WWW-Authenticate", "Basic realm=\"NetUtil\"");
+            return;
+        }
+
+        if (context.Request.HttpMethod != "GET" || context.Request.Url?.AbsolutePath != StatusPath)
+        {
+            response.StatusCode = 404;
+            return;
+        }
+
+        var body = JsonSerializer.SerializeToUtf8Bytes(Status(), Json.Options);
+        response.ContentType = "application/json";
+        await response.OutputStream.WriteAsync(body, cancellationToken);
     }
 
     private bool IsAdmin(HttpListenerRequest request)

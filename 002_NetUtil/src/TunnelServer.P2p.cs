@@ -20,18 +20,30 @@ internal sealed partial class TunnelServer
     private long _p2pEstablished;
     private long _p2pFailed;
 
-    private sealed class P2pTarget(string route, TcpClient client)
+    private sealed class P2pTarget
     {
-        public string Route { get; } = route;
-        public TcpClient Client { get; } = client;
+        public P2pTarget(string route, TcpClient client)
+        {
+            Route = route;
+            Client = client;
+            Snapshot = new(route, client.Client.RemoteEndPoint?.ToString() ?? "", DateTimeOffset.UtcNow);
+        }
+
+        public string Route { get; }
+        public TcpClient Client { get; }
         public SemaphoreSlim WriteLock { get; } = new(1, 1);
-        public P2pTargetSnapshot Snapshot { get; } = new(route, client.Client.RemoteEndPoint?.ToString() ?? "", DateTimeOffset.UtcNow);
+        public P2pTargetSnapshot Snapshot { get; }
     }
 
     /// <summary>A session's key and the UDP endpoints seen for its two roles: 0 the target, 1 the listener.</summary>
-    private sealed class P2pSession(byte[] key)
+    private sealed class P2pSession
     {
-        public byte[] Key { get; } = key;
+        public P2pSession(byte[] key)
+        {
+            Key = key;
+        }
+
+        public byte[] Key { get; }
         public IPEndPoint?[] Endpoints { get; } = new IPEndPoint?[2];
     }
 

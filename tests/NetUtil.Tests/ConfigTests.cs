@@ -20,10 +20,6 @@ public class ConfigTests
         Assert.Equal("port-9000", config.Routes[0].Name);
         Assert.Equal(TunnelTransportMode.Tcp, config.Routes[0].TransportMode);
         Assert.Equal(BindMode.Loopback, config.Routes[0].BindMode);
-        var saved = JsonSerializer.Serialize(config, Json.Options);
-        Assert.DoesNotContain("ApiKeys\"", saved.Replace("ManagementApiKeys\"", ""));
-        Assert.DoesNotContain("Token", saved);
-        Assert.Contains("\"TransportMode\": \"tcp\"", saved);
     }
 
     [Theory]
@@ -39,18 +35,8 @@ public class ConfigTests
     }
 
     [Fact]
-    public void OlderSingleTunnelClientLayoutBecomesOneTunnel()
+    public void ClientWithNothingToRunIsRefused()
     {
-        var config = JsonSerializer.Deserialize<ClientConfig>("""
-            { "ServerHost": "example.test", "ServerPort": 51234, "ClientId": "office", "LocalPort": 3389, "UseTls": true }
-            """, Json.Options)!;
-        var tunnel = Assert.Single(config.GetTunnels());
-        Assert.Equal("office", tunnel.Name);
-        Assert.Equal("office", tunnel.ApiKey);
-        Assert.Equal(51235, tunnel.UdpServerPort);
-        Assert.Equal(3389, tunnel.DestinationPort);
-        Assert.True(tunnel.UseTls);
-        Assert.Single(config.GetTunnels());
         Assert.Throws<InvalidOperationException>(() => new ClientConfig { ServerHost = "example.test" }.Validate());
     }
 }

@@ -50,5 +50,17 @@ public class DashboardTests
         Assert.Equal(HttpStatusCode.Unauthorized, (await GetAsync("Authorization", "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:wrong")))).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await GetAsync("X-Api-Key", "key-web")).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await GetAsync("", "")).StatusCode);
+
+        // A request that HttpListener answers itself (411: a POST without a length) ends alone.
+        using (var bad = new TcpClient())
+        {
+            await bad.ConnectAsync(IPAddress.Loopback, config.DashboardPort);
+            await bad.GetStream().WriteAsync("POST /status HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n"u8.ToArray());
+            var answer = new byte[12];
+            await bad.GetStream().ReadExactlyAsync(answer);
+            Assert.Equal("HTTP/1.1 411", Encoding.ASCII.GetString(answer));
+        }
+
+        Assert.Equal(HttpStatusCode.OK, (await GetAsync("X-Api-Key", "manager-key")).StatusCode);
     }
 }

@@ -87,12 +87,13 @@ internal sealed class Harness : IAsyncDisposable
     }
 
     /// <summary>Runs the program itself: NetUtil client client.json, with the given environment.</summary>
-    public async Task StartClientProcessAsync(ClientConfig config, string variable, string value)
+    public async Task<Process> StartClientProcessAsync(ClientConfig config, string variable, string value)
     {
         var path = Path.Combine(_folder, "client.json");
         await File.WriteAllTextAsync(path, System.Text.Json.JsonSerializer.Serialize(config, Json.Options));
         var start = new ProcessStartInfo("dotnet", [typeof(TunnelServer).Assembly.Location, "client", path]) { Environment = { [variable] = value } };
         _processes.Add(Process.Start(start)!);
+        return _processes[^1];
     }
 
     public Task StartClientAsync(ClientConfig config) => StartClientAsync(System.Text.Json.JsonSerializer.Serialize(config, Json.Options));
@@ -101,18 +102,25 @@ internal sealed class Harness : IAsyncDisposable
 
     public ServerConfig SavedServerConfig() => ServerConfig.Load(ServerConfigPath);
 
-    /// <summary>Sends data through the port and returns what comes back once the echo has answered it all.</summary>
+    /// <summary>
+    /// Sends data through the port and ends sending, then returns all that comes back until the
+    /// echo, having met the end of the data, closes.
+    /// </summary>
     public static async Task<byte[]> RoundTripAsync(int port, byte[] data)
     {
         using var client = new TcpClient();
         await client.ConnectAsync(IPAddress.Loopback, port);
         var stream = client.GetStream();
-        var writing = stream.WriteAsync(data).AsTask();
-        var received = new byte[data.Length];
+        var writing = Task.Run(async () =>
+        {
+            await stream.WriteAsync(data);
+            client.Client.Shutdown(SocketShutdown.Send);
+        });
+        var received = new MemoryStream();
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        await stream.ReadExactlyAsync(received, timeout.Token);
+        await stream.CopyToAsync(received, timeout.Token);
         await writing;
-        return received;
+        return received.ToArray();
     }
 
     public static async Task WaitUntilAsync(Func<bool> condition, int seconds = 15)

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 
@@ -44,10 +43,9 @@ public class TunnelTests
         var server = await harness.StartServerAsync(harness.NewServerConfig(loopback, open));
         Assert.Equal(harness.UdpPort, server.UdpPort);
         Assert.True(Harness.CanConnect(loopback.RemotePort));
-        var own = NetworkInterface.GetAllNetworkInterfaces().SelectMany(x => x.GetIPProperties().UnicastAddresses)
-            .Select(x => x.Address).First(x => x.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(x));
-        Assert.False(Harness.CanConnect(loopback.RemotePort, own));
-        Assert.True(Harness.CanConnect(open.RemotePort, own));
+        var other = IPAddress.Parse("127.0.0.2");
+        Assert.False(Harness.CanConnect(loopback.RemotePort, other));
+        Assert.True(Harness.CanConnect(open.RemotePort, other));
     }
 
     [Fact]
@@ -81,6 +79,10 @@ public class TunnelTests
         await AssertRoundTripsAsync(route.RemotePort, 8, 300_000);
 
         await Harness.WaitUntilAsync(() => harness.SavedServerConfig().Routes[0] is { TcpConnectionsStarted: 8, UdpConnectionsStarted: 0, UploadBytes: 2_400_000, DownloadBytes: 2_400_000 });
+
+        // A connection that ends late with counters it read earlier does not take the file back.
+        harness.Server!.PersistRouteTraffic("web", 7, 0, 2_100_000, 2_100_000);
+        Assert.True(harness.SavedServerConfig().Routes[0] is { TcpConnectionsStarted: 8, UploadBytes: 2_400_000, DownloadBytes: 2_400_000 });
     }
 
     [Fact]
@@ -89,7 +91,10 @@ public class TunnelTests
         await using var harness = new Harness();
         var route = Harness.Route("web", "key-web", TunnelTransportMode.TcpUdp);
         await harness.StartServerAsync(harness.NewServerConfig(route));
-        await harness.StartClientAsync(new ClientConfig { Tunnels = [harness.Tunnel("key-web")] });
+        var tunnel = harness.Tunnel("key-web");
+        // The client sends its UDP session to the port the server announces, not to this one.
+        tunnel.UdpServerPort = Harness.FreePort(SocketType.Dgram);
+        await harness.StartClientAsync(new ClientConfig { Tunnels = [tunnel] });
         await harness.WaitForClientAsync("key-web");
         await AssertRoundTripsAsync(route.RemotePort, 4, 1_000_000);
 
@@ -101,22 +106,25 @@ public class TunnelTests
     {
         await using var harness = new Harness();
         var route = Harness.Route("web", "key-web", TunnelTransportMode.TcpUdp);
-        await harness.StartServerAsync(harness.NewServerConfig(route));
-        var tunnel = harness.Tunnel("key-web");
-        tunnel.UdpServerPort = Harness.FreePort(SocketType.Dgram);
-        await harness.StartClientAsync(new ClientConfig { Tunnels = [tunnel] });
+        var config = harness.NewServerConfig(route);
+        // The server takes UDP on 127.0.0.2 only; the client's hellos to 127.0.0.1 come here unanswered.
+        config.UdpBind = "127.0.0.2";
+        using var hellos = new UdpClient(new IPEndPoint(IPAddress.Loopback, harness.UdpPort));
+        await harness.StartServerAsync(config);
+        await harness.StartClientAsync(new ClientConfig { Tunnels = [harness.Tunnel("key-web")] });
         await harness.WaitForClientAsync("key-web");
         await AssertRoundTripsAsync(route.RemotePort, 1, 10_000);
+        Assert.True(hellos.Available > 0);
+        while (hellos.Available > 0) await hellos.ReceiveAsync();
 
-        // UDP is no longer offered, so the next connection goes over TCP without waiting for a hello.
-        var watch = Stopwatch.StartNew();
+        // UDP is no longer offered, so the next connection goes over TCP without a hello.
         await AssertRoundTripsAsync(route.RemotePort, 1, 10_000);
-        Assert.True(watch.ElapsedMilliseconds < 600, $"took {watch.ElapsedMilliseconds} ms");
+        Assert.Equal(0, hellos.Available);
         await Harness.WaitUntilAsync(() => harness.SavedServerConfig().Routes[0] is { TcpConnectionsStarted: 2, UdpConnectionsStarted: 0 });
     }
 
     [Fact]
-    public async Task TlsClientReachesTheServerThroughTls()
+    public async Task ClientProgramSpeaksTlsAndStopsOnCtrlC()
     {
         await using var harness = new Harness();
         var route = Harness.Route("web", "key-web", TunnelTransportMode.Tcp);
@@ -125,9 +133,12 @@ public class TunnelTests
         tunnel.ServerPort = harness.StartTlsFront("netutil.test");
         tunnel.UseTls = true;
         tunnel.TlsServerName = "netutil.test";
-        await harness.StartClientProcessAsync(new ClientConfig { Tunnels = [tunnel] }, "SSL_CERT_FILE", harness.TrustedCertificatesPath);
-        await harness.WaitForClientAsync("key-web");
+        var client = await harness.StartClientProcessAsync(new ClientConfig { Tunnels = [tunnel] }, "SSL_CERT_FILE", harness.TrustedCertificatesPath);
         await harness.WaitForClientAsync("key-web");
         await AssertRoundTripsAsync(route.RemotePort, 2, 100_000);
+
+        Process.Start("kill", ["-INT", client.Id.ToString()]).WaitForExit();
+        await client.WaitForExitAsync().WaitAsync(TimeSpan.FromMinutes(1));
+        Assert.Equal(0, client.ExitCode);
     }
 }

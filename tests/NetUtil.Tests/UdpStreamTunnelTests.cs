@@ -7,15 +7,19 @@ namespace NetUtil.Tests;
 
 public class UdpStreamTunnelTests
 {
-    /// <summary>One end of an in-memory datagram link that drops a fifth of the packets it sends.</summary>
+    /// <summary>
+    /// One end of an in-memory datagram link that drops a fifth of the packets it sends for the
+    /// first time; a packet sent again (a retransmission, a repeated last Ack) arrives.
+    /// </summary>
     private sealed class LossyPeer(Channel<byte[]> inbox, Channel<byte[]> outbox, int seed) : IUdpPacketPeer
     {
         private readonly Random _loss = new(seed);
+        private readonly HashSet<string> _sent = new();
 
         public ValueTask SendAsync(byte[] packet, CancellationToken cancellationToken)
         {
             bool lost;
-            lock (_loss) lost = _loss.Next(5) == 0;
+            lock (_loss) lost = _sent.Add(Convert.ToBase64String(packet)) && _loss.Next(5) == 0;
             if (!lost) outbox.Writer.TryWrite(packet);
             return ValueTask.CompletedTask;
         }
@@ -35,7 +39,7 @@ public class UdpStreamTunnelTests
     }
 
     [Fact]
-    public async Task StreamArrivesWholeInOrderDespiteLossAndForgedPackets()
+    public async Task StreamsArriveWholeInOrderBothWaysDespiteLossAndForgedPackets()
     {
         var toB = Channel.CreateUnbounded<byte[]>();
         var toA = Channel.CreateUnbounded<byte[]>();
@@ -62,15 +66,21 @@ public class UdpStreamTunnelTests
         var pumpA = UdpStreamTunnel.PumpAsync(innerA, peerA, sessionId, key, timeout.Token, x => sentA += x, _ => { });
         var pumpB = UdpStreamTunnel.PumpAsync(innerB, peerB, sessionId, key, timeout.Token, _ => { }, x => receivedB += x);
         var data = RandomNumberGenerator.GetBytes(2_000_000);
+        var streamA = new NetworkStream(outerA);
         await outerA.SendAsync(data);
         outerA.Shutdown(SocketShutdown.Send);
 
+        // A's end of sending reaches B as the end of its stream; B's answer still goes back.
         var received = new MemoryStream();
-        var reading = new NetworkStream(outerB).CopyToAsync(received, timeout.Token);
-        await Task.WhenAll(pumpA, pumpB);
-        innerB.Dispose();
-        await reading;
+        await new NetworkStream(outerB).CopyToAsync(received, timeout.Token);
         Assert.Equal(data, received.ToArray());
+        var reply = RandomNumberGenerator.GetBytes(100_000);
+        await outerB.SendAsync(reply);
+        outerB.Shutdown(SocketShutdown.Send);
+        var replied = new MemoryStream();
+        await streamA.CopyToAsync(replied, timeout.Token);
+        await Task.WhenAll(pumpA, pumpB);
+        Assert.Equal(reply, replied.ToArray());
         Assert.Equal(data.Length, sentA);
         Assert.Equal(data.Length, receivedB);
     }
