@@ -7,11 +7,14 @@ namespace NetUtil;
 internal sealed class UdpSessionManager : IDisposable
 {
     private const int UdpBufferSize = 4 * 1024 * 1024;
+    // Datagrams a session holds for its reader; more are dropped, as UDP may, and sent again.
+    private const int SessionQueueSize = 4096;
 
     private readonly ConcurrentDictionary<Guid, UdpServerSession> _sessions = new();
     private readonly UdpClient _udp;
     private readonly Func<byte[], IPEndPoint, CancellationToken, ValueTask<byte[]?>>? _externalPacketHandler;
     private readonly CancellationTokenSource _closed = new();
+    private CancellationTokenSource? _linked;
     private Task? _receiveTask;
 
     public UdpSessionManager(
@@ -30,8 +33,9 @@ internal sealed class UdpSessionManager : IDisposable
 
     public void Start(CancellationToken cancellationToken)
     {
-        var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _closed.Token);
-        _receiveTask = Task.Run(() => ReceiveLoopAsync(linked.Token), CancellationToken.None);
+        _linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _closed.Token);
+        var token = _linked.Token;
+        _receiveTask = Task.Run(() => ReceiveLoopAsync(token), CancellationToken.None);
     }
 
     public UdpServerSession Register(Guid sessionId, byte[] sessionKey)
@@ -55,6 +59,7 @@ internal sealed class UdpSessionManager : IDisposable
         }
 
         _sessions.Clear();
+        _linked?.Dispose();
         _closed.Dispose();
     }
 
@@ -115,8 +120,9 @@ internal sealed class UdpSessionManager : IDisposable
     internal sealed class UdpServerSession : IUdpPacketPeer
     {
         private readonly UdpSessionManager _manager;
-        private readonly System.Threading.Channels.Channel<byte[]> _receive = System.Threading.Channels.Channel.CreateUnbounded<byte[]>(new System.Threading.Channels.UnboundedChannelOptions
+        private readonly System.Threading.Channels.Channel<byte[]> _receive = System.Threading.Channels.Channel.CreateBounded<byte[]>(new System.Threading.Channels.BoundedChannelOptions(SessionQueueSize)
         {
+            FullMode = System.Threading.Channels.BoundedChannelFullMode.DropWrite,
             SingleReader = true,
             SingleWriter = false
         });
@@ -163,6 +169,12 @@ internal sealed class UdpSessionManager : IDisposable
 
         internal void Deliver(byte[] packet, IPEndPoint endpoint)
         {
+            // Only a datagram sealed with the session key may move the reply endpoint.
+            if (UdpStreamTunnel.Open(packet, SessionId, SessionKey) is null)
+            {
+                return;
+            }
+
             Volatile.Write(ref _remoteEndpoint, endpoint);
             _receive.Writer.TryWrite(packet);
         }

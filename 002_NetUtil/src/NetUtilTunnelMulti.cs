@@ -116,13 +116,12 @@ public sealed class ServerConfig
             .GroupBy(x => x.P2pClientApiKey)
             .FirstOrDefault(x => x.Count() > 1);
         if (duplicateP2pClientKey != null) throw new InvalidOperationException("Duplicate P2P client API key: " + SecretText.Prefix(duplicateP2pClientKey.Key));
-        // A P2P client key must not equal any P2P provider's tunnel key, or
-        // FindRouteByAnyAccessKey could not tell the two roles apart. The comparison is ordinal,
-        // unlike route names.
-        var providerKeys = Routes.Where(x => x.AllowP2p).Select(x => x.ApiKey).ToHashSet(StringComparer.Ordinal);
+        // A P2P client key must not equal any route's tunnel key, or FindRouteByAnyAccessKey
+        // could not tell the two roles apart. The comparison is ordinal, unlike route names.
+        var tunnelKeys = Routes.Select(x => x.ApiKey).ToHashSet(StringComparer.Ordinal);
         var sameP2pClientKey = Routes.FirstOrDefault(x => x.AllowP2p
             && !string.IsNullOrWhiteSpace(x.P2pClientApiKey)
-            && providerKeys.Contains(x.P2pClientApiKey));
+            && tunnelKeys.Contains(x.P2pClientApiKey));
         if (sameP2pClientKey != null) throw new InvalidOperationException("P2P client API key conflicts with a tunnel API key: " + SecretText.Prefix(sameP2pClientKey.P2pClientApiKey));
         var duplicateP2pProviderKey = P2pRoutes.GroupBy(x => x.ApiKey).FirstOrDefault(x => x.Count() > 1);
         if (duplicateP2pProviderKey != null) throw new InvalidOperationException("Duplicate P2P API key: " + SecretText.Prefix(duplicateP2pProviderKey.Key));

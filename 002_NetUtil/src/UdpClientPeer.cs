@@ -28,7 +28,16 @@ internal sealed class UdpClientPeer : IUdpPacketPeer
         var udp = new UdpClient();
         udp.Client.ReceiveBufferSize = UdpBufferSize;
         udp.Client.SendBufferSize = UdpBufferSize;
-        udp.Connect(host, port);
+        try
+        {
+            udp.Connect(host, port);
+        }
+        catch
+        {
+            udp.Dispose();
+            throw;
+        }
+
         return Task.FromResult(new UdpClientPeer(udp));
     }
 

@@ -84,4 +84,39 @@ public class UdpStreamTunnelTests
         Assert.Equal(data.Length, sentA);
         Assert.Equal(data.Length, receivedB);
     }
+
+    [Fact]
+    public async Task ServerSessionAnswersOnlyTheSenderThatHoldsItsKey()
+    {
+        var sessionId = Guid.NewGuid();
+        var key = UdpStreamTunnel.GenerateSessionKey();
+        var otherProcessed = new TaskCompletionSource();
+        using var manager = new UdpSessionManager(IPAddress.Loopback, 0, (_, _, _) =>
+        {
+            otherProcessed.TrySetResult();
+            return ValueTask.FromResult<byte[]?>(null);
+        });
+        manager.Start(CancellationToken.None);
+        await using var session = manager.Register(sessionId, key);
+        using var client = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        using var stranger = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var server = new IPEndPoint(IPAddress.Loopback, manager.Port);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+
+        var accept = UdpStreamTunnel.AcceptServerHandshakeAsync(session, sessionId, key, TimeSpan.FromSeconds(10), timeout.Token);
+        await client.SendAsync(UdpStreamTunnel.Seal(sessionId, key, 1, 0, default), server);
+        Assert.True(await accept);
+        await client.ReceiveAsync(timeout.Token);
+
+        // A datagram naming the session under another key, then one that is no session's: once
+        // the second has been handled, the first has been too.
+        await stranger.SendAsync(UdpStreamTunnel.Seal(sessionId, UdpStreamTunnel.GenerateSessionKey(), 3, 0, [1]), server);
+        await stranger.SendAsync(new byte[1], server);
+        await otherProcessed.Task.WaitAsync(timeout.Token);
+
+        var reply = UdpStreamTunnel.Seal(sessionId, key, 3, 0, [2]);
+        await session.SendAsync(reply, timeout.Token);
+        Assert.Equal(reply, (await client.ReceiveAsync(timeout.Token)).Buffer);
+        Assert.Equal(0, stranger.Available);
+    }
 }
