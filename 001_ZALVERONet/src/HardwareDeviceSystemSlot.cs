@@ -216,8 +216,8 @@ namespace ZALVERO.Net
 			if ( Properties.ContainsKey( "MaxDataWidth" ) )
 			{
 				HardwareParameter Width = new HardwareParameter( "Maximum Data Width" );
-				// Codes 0 to 4 map to widths 8 to 128 bits; there is no default case, so any other
-				// code adds the parameter with no value.
+				// Codes 0 to 4 map to widths 8 to 128 bits, 5 is unknown and 6 other; there is no
+				// default case, so any other code adds the parameter with no value.
 				switch ( Instance.GetUShort( "MaxDataWidth" ) )
 				{
 					case 0 : Width.AddValue( "8 bit" ); break;
@@ -225,6 +225,8 @@ namespace ZALVERO.Net
 					case 2 : Width.AddValue( "32 bit" ); break;
 					case 3 : Width.AddValue( "64 bit" ); break;
 					case 4 : Width.AddValue( "128 bit" ); break;
+					case 5 : Width.AddValue( "Unknown" ); break;
+					case 6 : Width.AddValue( "Other" ); break;
 				}
 				// This runs even when no case matched, unlike the array-based parameters that are
 				// guarded by a null check.

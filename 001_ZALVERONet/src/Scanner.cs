@@ -42,9 +42,8 @@ namespace ZALVERO.Net
 		/// Closes any active connections
 		/// </summary>
 		public void Disconnect() {
-			// Only the wmi reference is cleared. The snmp reference is kept after its Disconnect
-			// call, so IsConnected still reports on it.
 			if (snmp != null) snmp.Disconnect();
+			snmp = null;
 			wmi = null;
 		}
 
@@ -82,12 +81,14 @@ namespace ZALVERO.Net
 			}
 
 			if (this.addr != null) this.dev.LastAccessedIP = this.addr;
+			// Without an echo reply, SNMP and WMI are tried on the first non-loopback address
+			// (every address lies in 0.0.0.0).
+			IPAddress target = this.addr != null ? this.addr : this.dev.GetAddressIn(new IPAddress(0));
 
 			//Check to see if SNMP is available on the device and get the working SNMP agent.
 			try {
-				// SNMP is tried even when no ICMP reply came, with addr still null. Any exception
-				// from construction or the probe read marks SNMP as unavailable.
-				snmp = new SNMP(this.addr, ZALVERO.Objects.Options.SNMPStrings, ZALVERO.Objects.Options.SNMPAttempts, ZALVERO.Objects.Options.SNMPTimeout);
+				// Any exception from construction or the probe read marks SNMP as unavailable.
+				snmp = new SNMP(target, ZALVERO.Objects.Options.SNMPStrings, ZALVERO.Objects.Options.SNMPAttempts, ZALVERO.Objects.Options.SNMPTimeout);
 				snmp.GetAsciiString("mgmt.mib-2.system.sysObjectID.0");
 				// Reaching this line means the sysObjectID read did not throw, which is what
 				// counts as SNMP support.
@@ -98,7 +99,7 @@ namespace ZALVERO.Net
 
 			//Check to see if WMI is available on the device and get the working WMI agent.
 			try {
-				wmi = new WMI(this.addr, ZALVERO.Objects.Options.WMIUsername, ZALVERO.Objects.Options.WMIPassword, ZALVERO.Objects.Options.WMIDomain, ZALVERO.Objects.Options.WMITimeout, ZALVERO.Objects.Options.WMIAttempts);
+				wmi = new WMI(target, ZALVERO.Objects.Options.WMIUsername, ZALVERO.Objects.Options.WMIPassword, ZALVERO.Objects.Options.WMIDomain, ZALVERO.Objects.Options.WMITimeout, ZALVERO.Objects.Options.WMIAttempts);
 				// The Win32_OperatingSystem query serves as the probe. Any exception leaves wmi
 				// null and SupportsWMI unchanged.
 				wmi.GetInstancesOf("Win32_OperatingSystem");
@@ -111,7 +112,8 @@ namespace ZALVERO.Net
 			}
 
 			// Any single path is enough: an ICMP echo reply, a working SNMP agent, or a working
-			// WMI connection.
+			// WMI connection. The address SNMP or WMI answered on then becomes the working one.
+			if (addr == null && (snmp != null || wmi != null)) addr = target;
 			if (addr != null || snmp != null	|| wmi != null) return true;
 			return false;
 		}
@@ -236,15 +238,12 @@ namespace ZALVERO.Net
 				}
 			}
 
-			// FingerPrintString runs before FingerPrint is reassigned below, so the description
-			// reflects the previous fingerprint. It is filled only when the description is empty.
-			if (this.dev.Description == "") this.dev.Description = this.dev.FingerPrintString();
 			// Returns false when the classification is unchanged, which includes staying UNKNOWN
-			// when no branch matched.
-			if (this.dev.FingerPrint == devType) return false;
-
+			// when no branch matched. An empty description is filled from the new fingerprint.
+			bool changed = this.dev.FingerPrint != devType;
 			this.dev.FingerPrint = devType;
-			return true;
+			if (this.dev.Description == "") this.dev.Description = this.dev.FingerPrintString();
+			return changed;
 		}
 		
 		/// <summary>
@@ -766,8 +765,8 @@ namespace ZALVERO.Net
 								bcastAddr = bcastAddr & ~hosts[j].Mask.Address;
 								bcastAddr = bcastAddr + (uint)(hosts[j].Address & hosts[j].Mask);
 							} else {
-								// A zero ipAdEntBcastAddr leaves the broadcast as 0.0.0.0.
-								bcastAddr = 0;
+								// A zero ipAdEntBcastAddr means all-zero host bits: the network address.
+								bcastAddr = (uint)(hosts[j].Address & hosts[j].Mask);
 							}
 
 							hosts[j].Broadcast = new IPAddress(bcastAddr);

@@ -22,6 +22,8 @@ public class ScannerTests
         Assert.False(snmpDevice.SupportsWMI);
         Assert.True(snmpScanner.IsConnected());
         Assert.Equal(Hosts.Snmp, snmpDevice.LastAccessedIP.ToString());
+        // A host that drops echo requests is still read over SNMP on its address.
+        Assert.True(Hosts.Connect(Hosts.SnmpWithoutEcho).Item1.SupportsSNMP);
 
         var (wmiDevice, wmiScanner) = Hosts.Connect(Hosts.Wmi);
         Assert.True(wmiDevice.SupportsWMI);
@@ -38,7 +40,7 @@ public class ScannerTests
         var (device, scanner) = Hosts.Connect(Hosts.Snmp);
         Assert.True(scanner.RefreshFingerPrint());
         Assert.Equal(DeviceTypeEnum.BSD, device.FingerPrint);
-        Assert.Equal("Unknown", device.Description);
+        Assert.Equal("Unknown\n (BSD?)", device.Description);
         // The far host rejects information requests: a rejection is no reply (else TRU64).
         var (far, farScanner) = Hosts.Connect(Hosts.Far);
         farScanner.RefreshFingerPrint();
@@ -89,7 +91,8 @@ public class ScannerTests
         var host = Assert.Single(lo.Hosts);
         Assert.Equal("127.0.0.1", host.Address.ToString());
         Assert.Equal("255.0.0.0", host.Mask.ToString());
-        Assert.Equal("0.0.0.0", host.Broadcast.ToString());
+        // snmpd reports ipAdEntBcastAddr 0 on lo: all-zero host bits.
+        Assert.Equal("127.0.0.0", host.Broadcast.ToString());
         var other = device.NICs.Where(n => n != lo).SelectMany(n => n.Hosts).First();
         Assert.Equal((other.Address.ToLong() | ~other.Mask.ToLong()) & 0xFFFFFFFFL, other.Broadcast.ToLong());
         // snmpd keeps listing an interface that testhosts.sh removed and made again.

@@ -3,6 +3,7 @@
 #   this machine 198.18.0.1 -- 198.18.0.2 router (forwards, ignores echo requests)
 #                               198.18.1.1 router -- 198.18.1.2 far host (answers echo requests,
 #                                                     rejects information requests as unreachable)
+#   127.0.0.3 on this machine drops echo requests; snmpd answers there too
 set -e
 ip netns del zalvero-router 2>/dev/null || true
 ip netns del zalvero-far 2>/dev/null || true
@@ -22,3 +23,5 @@ ip -n zalvero-far link set eth0 up
 ip -n zalvero-far route add default via 198.18.1.1
 ip route replace 198.18.1.0/24 via 198.18.0.2
 ip netns exec zalvero-far nft 'add table ip zalvero; add chain ip zalvero input { type filter hook input priority 0; }; add rule ip zalvero input icmp type info-request reject with icmp type host-unreachable'
+nft delete table ip zalvero 2>/dev/null || true
+nft 'add table ip zalvero; add chain ip zalvero input { type filter hook input priority 0; }; add rule ip zalvero input ip daddr 127.0.0.3 icmp type echo-request drop'
