@@ -79,8 +79,9 @@ namespace ZALVERO.Objects {
 				text = text + "Presentation; ";
 			if((Value & 0x0040) == 0x0040)
 				text = text + "Application; ";
-			// Strips the final "; " separator; a value with only bits above 0x40 leaves text empty
-			// and Substring throws.
+			// Strips the final "; " separator; a value with only bits above 0x40 has none.
+			if(text == "")
+				return "";
 			return text.Substring(0, text.Length-2);
 		}
 	}

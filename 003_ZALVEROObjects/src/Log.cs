@@ -36,14 +36,13 @@ namespace ZALVERO.Objects {
 		}
 
 		/// <summary>
-		/// Returns null instead of an empty enumerator when loading failed, so foreach over a
-		/// failed Logs throws.
+		/// Enumerates nothing when loading failed.
 		/// </summary>
 		public IEnumerator GetEnumerator() {
 			if(null != this.arEventLogs)
 				return this.arEventLogs.GetEnumerator();
 			else
-				return null;
+				return new NTEventLog[0].GetEnumerator();
 		}
 
 		/// <summary>

@@ -18,30 +18,36 @@ namespace ZALVERO.Objects {
         private Hashtable Networks;
         private bool IsDirty;
         private ArrayList  Devices;
+        // Base addresses of networks removed by RemoveNetwork, which a rebuild leaves out.
+        private ArrayList  RemovedNetworks = new ArrayList();
 
         private System.Threading.ReaderWriterLock rwlock;
 
         public Discovery() {
             this.Devices = new ArrayList();
+            this.rwlock = new System.Threading.ReaderWriterLock();
         }
 
         //Safe function
         public void AddDevice(Device dev) {
-            if(this.rwlock == null)
-                this.rwlock = new System.Threading.ReaderWriterLock();
-            // Infinite wait; the lock is created lazily, so two first callers could each create
-            // their own.
+            // Infinite wait.
             this.rwlock.AcquireWriterLock(-1);
             if(!this.Devices.Contains(dev))
                 this.Devices.Add(dev);
             this.rwlock.ReleaseWriterLock();
-            // Set outside the lock; the network rebuild is not itself guarded by rwlock.
+            // Set after the lock is released; a rebuild holds the lock, so it cannot clear this
+            // before the device is in the list.
             this.IsDirty = true;
         }
 
         public SortedList GetNetworks() {
             if(IsDirty || this.Networks == null) {
-                RecreateNetworks();
+                this.rwlock.AcquireWriterLock(-1);
+                try {
+                    RecreateNetworks();
+                } finally {
+                    this.rwlock.ReleaseWriterLock();
+                }
             }
             // Returns a copy so callers can iterate while the table is rebuilt; the Network
             // objects are shared.
@@ -57,7 +63,9 @@ namespace ZALVERO.Objects {
             return this.Devices;
         }
         public SortedList GetDevicesInNetwork(string net) {
-            return GetNetwork(net).Devices;
+            // An address that is no network's base has no devices.
+            Network network = GetNetwork(net);
+            return network == null ? new SortedList() : network.Devices;
         }
         public void RemoveNetwork(string net) {
             IDictionaryEnumerator newEnum = GetDevicesInNetwork(net).GetEnumerator();
@@ -65,9 +73,15 @@ namespace ZALVERO.Objects {
                 Device tempdev = (Device) newEnum.Value;
                 // Devices left with no network are dropped from the device list as well.
                 tempdev.Associations.Remove(GetNetwork(net));
-                if(tempdev.Associations.Count == 0)
+                if(tempdev.Associations.Count == 0) {
+                    this.rwlock.AcquireWriterLock(-1);
                     this.Devices.Remove(tempdev);
+                    this.rwlock.ReleaseWriterLock();
+                }
             }
+            // Remembered, so that devices still on it do not bring it back in a rebuild.
+            if(this.Networks.Contains(new IPAddress(net).ToLong()))
+                this.RemovedNetworks.Add(new IPAddress(net).ToLong());
             this.Networks.Remove(new IPAddress(net).ToLong());
             this.IsDirty = true;
         }
@@ -76,9 +90,13 @@ namespace ZALVERO.Objects {
             
 			while (enumi.MoveNext()) {
 				Network n = (Network)enumi.Current;
-				n.Devices.RemoveAt(n.Devices.IndexOfValue(d));
+				// Absent when another device with the same address took its entry.
+				for(int i = n.Devices.IndexOfValue(d); i >= 0; i = n.Devices.IndexOfValue(d))
+					n.Devices.RemoveAt(i);
 			}
+            this.rwlock.AcquireWriterLock(-1);
             this.Devices.Remove(d);
+            this.rwlock.ReleaseWriterLock();
             this.IsDirty = true;
         }
 
@@ -142,7 +160,8 @@ namespace ZALVERO.Objects {
                 Network g = new Network();
                 g.Address = new IPAddress((long)myEnumerator.Current/256);
                 g.Mask = IPAddress.FromMask((int)((long)myEnumerator.Current % 256));
-                this.Networks.Add(g.Address.ToLong(), g);
+                if(!this.RemovedNetworks.Contains(g.Address.ToLong()))
+                    this.Networks.Add(g.Address.ToLong(), g);
             }
 
 			myEnumerator = this.Devices.GetEnumerator();
@@ -188,30 +207,31 @@ namespace ZALVERO.Objects {
         /// Linear search over all addresses of all devices; returns null when none matches.
         /// </summary>
         public Device FindDevice(IPAddress Host) {
-            if(this.rwlock == null)
-                this.rwlock = new System.Threading.ReaderWriterLock();
             this.rwlock.AcquireReaderLock(-1);
             Device tempDevice = null;
             bool endloop = false;
-            System.Collections.IEnumerator myEnumerator = Devices.GetEnumerator();
+            try {
+                System.Collections.IEnumerator myEnumerator = Devices.GetEnumerator();
             
-			while(myEnumerator.MoveNext()) {
-				Device d = (Device)myEnumerator.Current;
-                for(int x = 0; x < d.NICs.Length; x++) {
-                    NIC n = d.NICs[x];
-                    for(int y = 0; y < n.Hosts.Length; y++) {
-                        // Compares with ==, so the result depends on IPAddress defining equality
-                        // by value.
-                        if(n.Hosts[y].Address == Host) {
-                            tempDevice = d;
-                            endloop = true;
-                            break;
+				while(myEnumerator.MoveNext()) {
+					Device d = (Device)myEnumerator.Current;
+                    for(int x = 0; x < d.NICs.Length; x++) {
+                        NIC n = d.NICs[x];
+                        for(int y = 0; y < n.Hosts.Length; y++) {
+                            // Compares with ==, so the result depends on IPAddress defining equality
+                            // by value.
+                            if(n.Hosts[y].Address == Host) {
+                                tempDevice = d;
+                                endloop = true;
+                                break;
+                            }
                         }
                     }
+                    if(endloop) break;
                 }
-                if(endloop) break;
+            } finally {
+                this.rwlock.ReleaseReaderLock();
             }
-            this.rwlock.ReleaseReaderLock();
             return tempDevice;
         }
     }

@@ -36,6 +36,11 @@ public class DiscoveryTests
 
         discovery.RemoveNetwork("172.16.0.0");
         Assert.DoesNotContain(d, discovery.GetDevices().Cast<Device>());
+        // A network removed while a device on it stays on others is not rebuilt from that device.
+        discovery.RemoveNetwork("192.168.1.0");
+        Assert.Contains(a, discovery.GetDevices().Cast<Device>());
+        Assert.Null(discovery.GetNetwork("192.168.1.0"));
+        Assert.Single(a.Associations);
 
         discovery.RemoveDevice(ref a);
         Assert.DoesNotContain(a, discovery.GetDevices().Cast<Device>());

@@ -225,6 +225,6 @@ public class ScannerTests
         var application = Assert.Single(new ApplicationLogs(device.LastAccessedIP, device.wmi).Cast<NTEventLog>());
         Assert.Equal(new byte[] { 1, 2, 3 }, application.Data);
         Assert.Equal(new[] { "winzip.exe", "8.0" }, application.InsertionStrings);
-        Assert.True(new SystemLogs(device.LastAccessedIP, null).Count == 0);
+        Assert.Empty(new SystemLogs(device.LastAccessedIP, null).Cast<NTEventLog>());
     }
 }
