@@ -169,8 +169,10 @@ internal sealed class UdpSessionManager : IDisposable
 
         internal void Deliver(byte[] packet, IPEndPoint endpoint)
         {
-            // Only a datagram sealed with the session key may move the reply endpoint.
-            if (UdpStreamTunnel.Open(packet, SessionId, SessionKey) is null)
+            // Only a datagram sealed with the session key may move the reply endpoint. From the
+            // current endpoint the reader checks the seal, so it is not checked twice here.
+            if (!endpoint.Equals(Volatile.Read(ref _remoteEndpoint))
+                && UdpStreamTunnel.Open(packet, SessionId, SessionKey) is null)
             {
                 return;
             }
