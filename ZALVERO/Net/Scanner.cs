@@ -58,10 +58,10 @@ namespace ZALVERO.Net
 			//  Part 2 checks SNMP connectivity on the first IP address; returns true if the device is on
 			//  Part 3 checks WMI connectivity on the first IP address, returns true if device is on
 
-			byte ident = 0xFF;
+			byte ttl = 0xFF;
 			byte code = 0x00;
-			byte type = 0x00;
-			byte code1 = 0x00;
+			byte tos = 0x00;
+			byte flags = 0x00;
 			ICMPType dest = ICMPType.EchoRequest;
 			ICMPPacket response;
 			// Cleared on each call, so a device that stopped answering loses its working address.
@@ -71,7 +71,7 @@ namespace ZALVERO.Net
 			foreach (NIC nic in this.dev.NICs) {
 				if (nic.Type != NICTypeEnum.Loopback) {
 					foreach (Host host in nic.Hosts) {
-						response = ICMP.SendRequest(host.Address, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ident, ref code, ref type, ref code1);
+						response = ICMP.SendRequest(host.Address, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ttl, ref code, ref tos, ref flags);
 						if (response != null && response.GetType() == ICMPType.EchoReply) {
 							this.addr = host.Address;
 							break;
@@ -146,75 +146,75 @@ namespace ZALVERO.Net
             // first. Otherwise every probe goes to a null address.
             IPAddress addr = this.addr;
             DeviceTypeEnum devType = DeviceTypeEnum.UNKNOWN;
-			byte ident = 0xFF;
+			byte ttl = 0xFF;
 			byte code = 0x00;
-			byte type = 0x00;
-			byte code1 = 0x00;
+			byte tos = 0x00;
+			byte flags = 0x00;
 			ICMPType dest = ICMPType.EchoRequest;
 
 			//Try the mask and broadcast requests 
-			IPAddress mask = ICMP.SendMaskRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, ref ident, ref code, ref type, ref code1);
+			IPAddress mask = ICMP.SendMaskRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, ref ttl, ref code, ref tos, ref flags);
 			// The mask is written to the first host of the first NIC, so this assumes dev.NICs and
 			// its first host list are not empty.
 			if (mask != null) {dev.NICs[0].Hosts[0].Mask = mask;}
 
-			//Classify the device by the ident returned from an echo request
-			ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ident, ref code, ref type, ref code1);
-			// The echo call writes back into ident by ref, and the device is classed by its range:
+			//Classify the device by the ttl returned from an echo request
+			ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ttl, ref code, ref tos, ref flags);
+			// The echo call writes back into ttl by ref, and the device is classed by its range:
 			// up to 32, 33 to 64, 65 to 128, and above 128. Each branch then sends more probes and
 			// reads the fields written back.
-			if (ident <= 32) {
+			if (ttl <= 32) {
                 devType = DeviceTypeEnum.WIN95;
-			}else if(ident <= 64){
+			}else if(ttl <= 64){
 				dest = ICMPType.InformationRequest;
-				if (ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ident, ref code, ref type, ref code1) != null) {
+				if (ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ttl, ref code, ref tos, ref flags) != null) {
 					devType = DeviceTypeEnum.TRU64;
 				} else {
 					//Send an echo request with the code set to 1 and check whether it is returned
 					code = 1;
 					dest = ICMPType.EchoRequest;
-					if (ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ident, ref code, ref type, ref code1) != null) { 
+					if (ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ttl, ref code, ref tos, ref flags) != null) { 
 						if (code != 0) { devType = DeviceTypeEnum.BSD; }else{ devType = DeviceTypeEnum.LINUX; }
 					}
 				}
-			} else if(ident <= 128) {
+			} else if(ttl <= 128) {
 				dest = ICMPType.AddressMaskRequest;
-				if (ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ident, ref code, ref type, ref code1) != null) {
+				if (ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ttl, ref code, ref tos, ref flags) != null) {
 					devType = DeviceTypeEnum.WIN98;
 				} else {
 					dest = ICMPType.TimestampRequest;
-					if(ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ident, ref code, ref type, ref code1) != null) {
-						// type is preset to 0x04 so that a nonzero value after the reply can be
+					if(ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ttl, ref code, ref tos, ref flags) != null) {
+						// tos is preset to 0x04 so that a nonzero value after the reply can be
 						// tested.
-						type = 0x04;
+						tos = 0x04;
 						dest = ICMPType.EchoRequest;
-						if(ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ident, ref code, ref type, ref code1) != null) {
-							if (type != 0) { devType = DeviceTypeEnum.ROUTER; } else { devType = DeviceTypeEnum.WIN2K; }
+						if(ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ttl, ref code, ref tos, ref flags) != null) {
+							if (tos != 0) { devType = DeviceTypeEnum.ROUTER; } else { devType = DeviceTypeEnum.WIN2K; }
 						}
 					} else {
 						devType = DeviceTypeEnum.WINNT;
 					}
 				}
 			} else {
-				// type is preset to 0xE0. Whether it is still nonzero after the reply picks which
+				// tos is preset to 0xE0. Whether it is still nonzero after the reply picks which
 				// subtree is checked.
-				type = 0xE0;
+				tos = 0xE0;
 				dest = ICMPType.EchoRequest;
-				if (ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ident, ref code, ref type, ref code1) != null) {
-					if(type != 0) {
+				if (ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ttl, ref code, ref tos, ref flags) != null) {
+					if(tos != 0) {
 						dest = ICMPType.AddressMaskRequest;
-						if(ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ident, ref code, ref type, ref code1) != null) {
+						if(ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ttl, ref code, ref tos, ref flags) != null) {
 							devType = DeviceTypeEnum.ROUTER;
 						}
 					} else {
 						dest = ICMPType.AddressMaskRequest;
-						if(ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ident, ref code, ref type, ref code1) != null) {
-							// code1 is preset to 0xE0, and a nonzero value after the timestamp
+						if(ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ttl, ref code, ref tos, ref flags) != null) {
+							// flags is preset to 0xE0, and a nonzero value after the timestamp
 							// reply picks Solaris over OpenVMS.
-							code1 = 0xE0;
+							flags = 0xE0;
 							dest = ICMPType.TimestampRequest;
-							if(ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ident, ref code, ref type, ref code1) != null) {
-								if (code1 != 0) {
+							if(ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ttl, ref code, ref tos, ref flags) != null) {
+								if (flags != 0) {
 									devType = DeviceTypeEnum.SOLARIS;
 								} else {
 									devType = DeviceTypeEnum.OPENVMS;
@@ -224,12 +224,12 @@ namespace ZALVERO.Net
 							}
 						} else {
 							dest = ICMPType.InformationRequest;
-							if(ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ident, ref code, ref type, ref code1) != null) {
+							if(ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ttl, ref code, ref tos, ref flags) != null) {
 								devType = DeviceTypeEnum.AIX;
 							} else {
 								code = 1;
 								dest = ICMPType.InformationRequest;
-								if (ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ident, ref code, ref type, ref code1) != null) {
+								if (ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ttl, ref code, ref tos, ref flags) != null) {
 									if (code != 0) { devType = DeviceTypeEnum.BSD; }
 								}
 							}
@@ -254,7 +254,7 @@ namespace ZALVERO.Net
 		public ArrayList TraceRoute () {
 			IPAddress addr = this.addr;
 			ArrayList hops = new ArrayList();
-			Byte ident, code, type;
+			Byte code, tos, flags;
 			byte ttl;
 			ICMPType dest = ICMPType.EchoRequest;
 			ICMPPacket response;
@@ -262,16 +262,16 @@ namespace ZALVERO.Net
 			// A byte counter from 1 upward ends the loop when it wraps from 255 to 0, so at most
 			// 255 hops are probed even if replies keep arriving.
 			for(byte i = 1; i > 0; i++) {
-				ident = 0;
 				code = 0;
-				type = 0;
+				tos = 0;
+				flags = 0;
 				//Send a packet; if the TTL is exceeded proceed; otherwise the destination has been reached
 				ttl = i;
 				response = null;
 				try { 
-					// Here ttl takes the first ref slot, ahead of ident, code and type, and sets
+					// Here ttl takes the first ref slot, ahead of code, tos and flags, and sets
 					// the hop limit for this probe.
-					response = ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ttl, ref ident, ref code, ref type);
+					response = ICMP.SendRequest(addr, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, dest, ref ttl, ref code, ref tos, ref flags);
 				} catch {}
 				// Only a time-exceeded reply counts as a hop. A null reply, any other reply type,
 				// or a swallowed exception ends the trace, so the destination itself is never
@@ -906,17 +906,17 @@ namespace ZALVERO.Net
 		public bool RefreshProcessesViaWmi() {
 			bool updated = false;
 			try {
-				WMIInstance[] pids = wmi.GetInstancesOf("Win32_Process");
-				Objects.Process[] procs = new Objects.Process[pids.Length];
+				WMIInstance[] processes = wmi.GetInstancesOf("Win32_Process");
+				Objects.Process[] procs = new Objects.Process[processes.Length];
 
-				for (int i = 0; i < pids.Length; i++) {
-					procs[i] = new Objects.Process((long)pids[i].GetUInt("ProcessId"));
-					procs[i].Name = pids[i].GetString("Name");
-					procs[i].Exec = pids[i].GetString("CommandLine");
-					procs[i].RunTime = (long)((pids[i].GetULong("KernelModeTime") + pids[i].GetULong("UserModeTime")) / 10000000);	//Converts from 100-nanosecond units to seconds
+				for (int i = 0; i < processes.Length; i++) {
+					procs[i] = new Objects.Process((long)processes[i].GetUInt("ProcessId"));
+					procs[i].Name = processes[i].GetString("Name");
+					procs[i].Exec = processes[i].GetString("CommandLine");
+					procs[i].RunTime = (long)((processes[i].GetULong("KernelModeTime") + processes[i].GetULong("UserModeTime")) / 10000000);	//Converts from 100-nanosecond units to seconds
 					// The working set is in bytes and is stored in KB. For example, 8388608
 					// becomes 8192.
-					procs[i].MemUse = (long)pids[i].GetULong("WorkingSetSize") / 1024;
+					procs[i].MemUse = (long)processes[i].GetULong("WorkingSetSize") / 1024;
 					// WMI provides no values matching the SNMP status and type, so both are set to
 					// 0.
 					procs[i].Status = 0;
@@ -944,14 +944,14 @@ namespace ZALVERO.Net
 		private bool RefreshApplicationsViaSnmp () {
 			bool updated = false;
 			try {			
-				long[] psIndexes = snmp.GetLongArray("mgmt.mib-2.host.hrSWInstalled.hrSWInstalledTable.hrSWInstalledEntry.hrSWInstalledIndex");
+				long[] swIndexes = snmp.GetLongArray("mgmt.mib-2.host.hrSWInstalled.hrSWInstalledTable.hrSWInstalledEntry.hrSWInstalledIndex");
 				// A null index array leaves Applications unchanged and reports no change.
-				if (psIndexes != null) {
-					Objects.Application[] apps= new Objects.Application[psIndexes.Length];
+				if (swIndexes != null) {
+					Objects.Application[] apps= new Objects.Application[swIndexes.Length];
 
-					for (int i = 0; i < psIndexes.Length; i++) {
-						apps[i] = new Objects.Application(psIndexes[i]);
-						string index = "." + psIndexes[i].ToString();
+					for (int i = 0; i < swIndexes.Length; i++) {
+						apps[i] = new Objects.Application(swIndexes[i]);
+						string index = "." + swIndexes[i].ToString();
 
 						apps[i].Name = snmp.GetString("mgmt.mib-2.host.hrSWInstalled.hrSWInstalledTable.hrSWInstalledEntry.hrSWInstalledName" + index);
 						apps[i].Date = snmp.GetString("mgmt.mib-2.host.hrSWInstalled.hrSWInstalledTable.hrSWInstalledEntry.hrSWInstalledDate" + index);
@@ -1008,31 +1008,31 @@ namespace ZALVERO.Net
 
 			try {
 				WMIInstance[] services = wmi.GetInstancesOf("Win32_Service");
-				Objects.Service[] apps = new Objects.Service[services.Length];
+				Objects.Service[] svcs = new Objects.Service[services.Length];
 				for (int i = 0; i < services.Length; i++) {
-					apps[i] = new Objects.Service();
+					svcs[i] = new Objects.Service();
 
-					apps[i].Description = services[i].GetString("Description");
-					apps[i].Interactive = services[i].GetBool("DesktopInteract");
-					apps[i].PathName = services[i].GetString("PathName");
+					svcs[i].Description = services[i].GetString("Description");
+					svcs[i].Interactive = services[i].GetBool("DesktopInteract");
+					svcs[i].PathName = services[i].GetString("PathName");
 					// When a service has no path, the caption goes into PathName and the short
 					// Name is used as the name.
-					if (apps[i].PathName != "") {
-						apps[i].Name = services[i].GetString("Caption");
+					if (svcs[i].PathName != "") {
+						svcs[i].Name = services[i].GetString("Caption");
 					} else {
-						apps[i].PathName = services[i].GetString("Caption");
-						apps[i].Name = services[i].GetString("Name");
+						svcs[i].PathName = services[i].GetString("Caption");
+						svcs[i].Name = services[i].GetString("Name");
 					}
-					apps[i].ServiceType = services[i].GetString("ServiceType");
-					apps[i].Started = services[i].GetBool("Started");
-					apps[i].StartMode = services[i].GetString("StartMode");
-					apps[i].StartName = services[i].GetString("StartName");
-					apps[i].State = services[i].GetString("State");
-					apps[i].Status = services[i].GetString("Status");
+					svcs[i].ServiceType = services[i].GetString("ServiceType");
+					svcs[i].Started = services[i].GetBool("Started");
+					svcs[i].StartMode = services[i].GetString("StartMode");
+					svcs[i].StartName = services[i].GetString("StartName");
+					svcs[i].State = services[i].GetString("State");
+					svcs[i].Status = services[i].GetString("Status");
 				}
 
-				updated = !Object.Equals(apps, this.dev.Services);
-				this.dev.Services = apps;
+				updated = !Object.Equals(svcs, this.dev.Services);
+				this.dev.Services = svcs;
 			} catch {}
 			return updated;
 		}
@@ -1104,48 +1104,48 @@ namespace ZALVERO.Net
 		/// </summary>
 		private void RefreshDevices(WMI wmi, string WMIClass, ref ArrayList newHardware) {
 			try{
-				WMIInstance[] lili = wmi.GetInstancesOf(WMIClass);
+				WMIInstance[] instances = wmi.GetInstancesOf(WMIClass);
 				// A null result adds nothing for that class.
-				if (lili != null) {
-					for(int i = 0; i < lili.Length; i++) {
+				if (instances != null) {
+					for(int i = 0; i < instances.Length; i++) {
 						if (WMIClass == "Win32_Processor") {
-							newHardware.Add(new HardwareDeviceProcessor(lili[i]));
+							newHardware.Add(new HardwareDeviceProcessor(instances[i]));
 						} else if (WMIClass == "Win32_CacheMemory") {
-							newHardware.Add(new HardwareDeviceCacheMemory(lili[i]));
+							newHardware.Add(new HardwareDeviceCacheMemory(instances[i]));
 						} else if (WMIClass == "Win32_PhysicalMemory") {
-							newHardware.Add(new HardwareDevicePhysicalMemory(lili[i]));
+							newHardware.Add(new HardwareDevicePhysicalMemory(instances[i]));
 						} else if (WMIClass == "Win32_BaseBoard") {
-							newHardware.Add(new HardwareDeviceBaseBoard(lili[i]));
+							newHardware.Add(new HardwareDeviceBaseBoard(instances[i]));
 						} else if (WMIClass == "Win32_BIOS") {
-							newHardware.Add(new HardwareDeviceBIOS(lili[i]));
+							newHardware.Add(new HardwareDeviceBIOS(instances[i]));
 						} else if (WMIClass == "Win32_SystemSlot") {
-							newHardware.Add(new HardwareDeviceSystemSlot(lili[i]));
+							newHardware.Add(new HardwareDeviceSystemSlot(instances[i]));
 						} else if (WMIClass == "Win32_SystemEnclosure") {
-							newHardware.Add(new HardwareDeviceSystemEnclosure(lili[i]));
+							newHardware.Add(new HardwareDeviceSystemEnclosure(instances[i]));
 						} else if (WMIClass == "Win32_VideoController") {
-							newHardware.Add(new HardwareDeviceVideoController(lili[i]));
+							newHardware.Add(new HardwareDeviceVideoController(instances[i]));
 						} else if (WMIClass == "Win32_NetworkAdapter") {
-							newHardware.Add(new HardwareDeviceNetworkAdapter(lili[i]));
+							newHardware.Add(new HardwareDeviceNetworkAdapter(instances[i]));
 						} else if (WMIClass == "Win32_SoundDevice") {
-							newHardware.Add(new HardwareDeviceSoundDevice(lili[i]));
+							newHardware.Add(new HardwareDeviceSoundDevice(instances[i]));
 						} else if (WMIClass == "Win32_DiskDrive") {
-							newHardware.Add(new HardwareDeviceDiskDrive(lili[i]));
+							newHardware.Add(new HardwareDeviceDiskDrive(instances[i]));
 						} else if (WMIClass == "Win32_CDROMDrive") {
-							newHardware.Add(new HardwareDeviceCDROMDrive(lili[i]));
+							newHardware.Add(new HardwareDeviceCDROMDrive(instances[i]));
 						} else if (WMIClass == "Win32_TapeDrive") {
-							newHardware.Add(new HardwareDeviceGeneric(lili[i]));
+							newHardware.Add(new HardwareDeviceGeneric(instances[i]));
 						} else if (WMIClass == "Win32_FloppyDrive") {
-							newHardware.Add(new HardwareDeviceFloppyDrive(lili[i]));
+							newHardware.Add(new HardwareDeviceFloppyDrive(instances[i]));
 						} else if (WMIClass == "Win32_IDEController") {
-							newHardware.Add(new HardwareDeviceIDEController(lili[i]));
+							newHardware.Add(new HardwareDeviceIDEController(instances[i]));
 						} else if (WMIClass == "Win32_FloppyController" || WMIClass == "Win32_1394Controller" || WMIClass == "Win32_PCMCIAController") {
-							newHardware.Add(new HardwareDeviceGeneric(lili[i]));
+							newHardware.Add(new HardwareDeviceGeneric(instances[i]));
 						} else if (WMIClass == "Win32_DesktopMonitor" || WMIClass == "Win32_Keyboard" || WMIClass == "Win32_PointingDevice" || WMIClass == "Win32_InfraredDevice" || WMIClass == "Win32_SerialPort" || WMIClass == "Win32_ParallelPort" || WMIClass == "Win32_Printer" || WMIClass == "Win32_USBController") {
-							newHardware.Add(new HardwareDeviceGeneric(lili[i]));
+							newHardware.Add(new HardwareDeviceGeneric(instances[i]));
 						} else if (WMIClass == "Win32_TemperatureProbe" || WMIClass == "Win32_VoltageProbe" || WMIClass == "Win32_Fan" || WMIClass == "Win32_HeatPipe" || WMIClass == "Win32_Refrigeration") {
-							newHardware.Add(new HardwareDeviceGeneric(lili[i]));
+							newHardware.Add(new HardwareDeviceGeneric(instances[i]));
 						} else { //PortableBattery / Battery / UPS / Power
-							newHardware.Add(new HardwareDeviceGeneric(lili[i]));
+							newHardware.Add(new HardwareDeviceGeneric(instances[i]));
 						}
 					}
 				}

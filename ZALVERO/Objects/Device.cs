@@ -131,9 +131,9 @@ namespace ZALVERO.Objects {
 			this.LastAccessedIP = Host;
 			this.NICs = new NIC[1];
 			this.NICs[0] = new NIC(Host);
-			byte isSNMP = 0, type = 0, subtype = 0, code = 0;
+			byte ttl = 0, code = 0, tos = 0, flags = 0;
 			ICMPType Request = ICMPType.EchoRequest;
-			ICMPPacket Result = ICMP.SendRequest(Host, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, Request, ref isSNMP, ref type, ref subtype, ref code);
+			ICMPPacket Result = ICMP.SendRequest(Host, ZALVERO.Objects.Options.ICMPTimeout, ZALVERO.Objects.Options.ICMPAttempts, Request, ref ttl, ref code, ref tos, ref flags);
 			// Only an echo reply upgrades the type from NORESPONSE to UNKNOWN; no reply leaves it
 			// as NORESPONSE.
 			if(Result != null && Result.GetType() == ICMPType.EchoReply) {

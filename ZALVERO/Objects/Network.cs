@@ -108,7 +108,7 @@ namespace ZALVERO.Objects {
         private void RecreateNetworks() {
             this.Networks = new Hashtable();
             IDictionaryEnumerator enumi;
-            ArrayList arGec = new ArrayList();
+            ArrayList arSubnets = new ArrayList();
 			System.Collections.IEnumerator myEnumerator = this.Devices.GetEnumerator();
 
 			while(myEnumerator.MoveNext()) {
@@ -122,40 +122,40 @@ namespace ZALVERO.Objects {
                         else
                             maskvalue = 0; 
                         long tempvalue = ((newlong & maskvalue) * 256) + ((maskvalue == 0) ? maskvalue : h.Mask.ToMask());
-                        if(!arGec.Contains(tempvalue))
-                            arGec.Add(tempvalue);
+                        if(!arSubnets.Contains(tempvalue))
+                            arSubnets.Add(tempvalue);
                     }
                 }
             }
 
             // Sorted each pass because merges append to the end; n only advances when no change
             // happened at position n.
-            for(int n = 0; n < arGec.Count-1;) {
-                arGec.Sort();
-                IPAddress base1 = new IPAddress((long)arGec[n] / 256);
-                int maskbit = (int)((long)arGec[n] % 256);
+            for(int n = 0; n < arSubnets.Count-1;) {
+                arSubnets.Sort();
+                IPAddress base1 = new IPAddress((long)arSubnets[n] / 256);
+                int maskbit = (int)((long)arSubnets[n] % 256);
                 
-                IPAddress base2 = new IPAddress((long)arGec[n+1] / 256);
+                IPAddress base2 = new IPAddress((long)arSubnets[n+1] / 256);
                 // Same base: the first (shorter prefix after sort) entry is removed, keeping the
                 // longer prefix.
                 if(base2 == base1) { 
-                    arGec.RemoveAt(n);
+                    arSubnets.RemoveAt(n);
                 } else if( (base2 & IPAddress.FromMask(maskbit)) == base1) {
-                    arGec.RemoveAt(n);
-                    arGec.Add(base1.ToLong()*256 + maskbit + 1);
+                    arSubnets.RemoveAt(n);
+                    arSubnets.Add(base1.ToLong()*256 + maskbit + 1);
                     // Base of the upper half: adds 2^(31-maskbit), which is half the block size of
                     // a /maskbit.
-                    long tempp = (uint)base1 + (long)Math.Pow(2,31-maskbit);
-                    if(!arGec.Contains(tempp*256 + maskbit + 1))
-                        arGec.Add(tempp*256 + maskbit + 1);
+                    long upperBase = (uint)base1 + (long)Math.Pow(2,31-maskbit);
+                    if(!arSubnets.Contains(upperBase*256 + maskbit + 1))
+                        arSubnets.Add(upperBase*256 + maskbit + 1);
                     
                 } else {
                     n++;
                 }
             }
 
-            arGec.Sort();
-            myEnumerator = arGec.GetEnumerator();
+            arSubnets.Sort();
+            myEnumerator = arSubnets.GetEnumerator();
             while(myEnumerator.MoveNext()) {
                 Network g = new Network();
                 g.Address = new IPAddress((long)myEnumerator.Current/256);
