@@ -691,7 +691,7 @@ namespace ZALVERO.Net
 			dev.Name = os[0].GetString("CSName");								//Update Hostname
 
 			os = this.wmi.GetInstancesOf("Win32_ComputerSystem");
-			string[] contact = (string[])os[0].GetStringArray("SupportContactDescription");
+			string[] contact = os[0].GetStringArray("SupportContactDescription");
 			
 			// Only the first support-contact entry is kept. A null array leaves Contact unchanged.
 			if (contact != null) {
@@ -791,7 +791,7 @@ namespace ZALVERO.Net
 							routes[j].Protocol = (RouteProtocolEnum)snmp.GetInt("mgmt.mib-2.ip.ipRouteTable.ipRouteEntry.ipRouteProto" + dest);
 							routes[j].Gateway = snmp.GetIPAddress("mgmt.mib-2.ip.ipRouteTable.ipRouteEntry.ipRouteNextHop" + dest);
 							routes[j].Mask = snmp.GetIPAddress("mgmt.mib-2.ip.ipRouteTable.ipRouteEntry.ipRouteMask" + dest);
-							routes[j].Metric = (int)snmp.GetInt("mgmt.mib-2.ip.ipRouteTable.ipRouteEntry.ipRouteMetric1" + dest);
+							routes[j].Metric = snmp.GetInt("mgmt.mib-2.ip.ipRouteTable.ipRouteEntry.ipRouteMetric1" + dest);
 							routes[j].UpTime = snmp.GetLong("mgmt.mib-2.ip.ipRouteTable.ipRouteEntry.ipRouteAge" + dest);
 							routes[j].Type = (RouteTypeEnum)snmp.GetInt("mgmt.mib-2.ip.ipRouteTable.ipRouteEntry.ipRouteType" + dest);
 						}
@@ -823,7 +823,7 @@ namespace ZALVERO.Net
 			Objects.NIC[] nics = new Objects.NIC[adapters.Length];
 
 			for (int i = 0; i < adapters.Length; i ++ ) {
-				nics[i] = new Objects.NIC((long)adapters[i].GetUInt("Index"));
+				nics[i] = new Objects.NIC(adapters[i].GetUInt("Index"));
 				// WMI gives no interface type, speed or status here, so fixed values stand in:
 				// OTHER, 0 and UP.
 				nics[i].Type = ZALVERO.Objects.NICTypeEnum.Other;
@@ -833,8 +833,8 @@ namespace ZALVERO.Net
 				nics[i].Speed.Value = 0L;
 				nics[i].AdminStatus = ZALVERO.Objects.NICStatusEnum.UP;
 
-				string[] addrs = (string[])adapters[i].GetStringArray("IPAddress");
-				string[] masks = (string[])adapters[i].GetStringArray("IPSubnet");
+				string[] addrs = adapters[i].GetStringArray("IPAddress");
+				string[] masks = adapters[i].GetStringArray("IPSubnet");
 				if (addrs != null) {
 					Objects.Host[] hosts = new Objects.Host[addrs.Length];
 					for (int j = 0; j < addrs.Length; j++) {
@@ -845,8 +845,8 @@ namespace ZALVERO.Net
 					nics[i].Hosts = hosts;
 				}
 
-				string[] gateways = (string[])adapters[i].GetStringArray("DefaultIPGateway");
-				ushort[] costs = (ushort[])adapters[i].GetUShortArray("GatewayCostMetric");
+				string[] gateways = adapters[i].GetStringArray("DefaultIPGateway");
+				ushort[] costs = adapters[i].GetUShortArray("GatewayCostMetric");
 				if (gateways != null) {
 					Objects.Route[] routes = new Objects.Route[gateways.Length];
 					for (int j = 0; j < gateways.Length; j++) {
@@ -893,8 +893,8 @@ namespace ZALVERO.Net
 					// becomes 45 seconds.
 					procs[i].RunTime = snmp.GetLong("mgmt.mib-2.host.hrSWRunPerf.hrSWRunPerfTable.hrSWRunPerfEntry.hrSWRunPerfCPU" + pid) / 100;
 					procs[i].MemUse = snmp.GetLong("mgmt.mib-2.host.hrSWRunPerf.hrSWRunPerfTable.hrSWRunPerfEntry.hrSWRunPerfMem" + pid);
-					procs[i].Status = (int)snmp.GetInt("mgmt.mib-2.host.hrSWRun.hrSWRunTable.hrSWRunEntry.hrSWRunStatus" + pid);
-					procs[i].Type = (int)snmp.GetInt("mgmt.mib-2.host.hrSWRun.hrSWRunTable.hrSWRunEntry.hrSWRunType" + pid);
+					procs[i].Status = snmp.GetInt("mgmt.mib-2.host.hrSWRun.hrSWRunTable.hrSWRunEntry.hrSWRunStatus" + pid);
+					procs[i].Type = snmp.GetInt("mgmt.mib-2.host.hrSWRun.hrSWRunTable.hrSWRunEntry.hrSWRunType" + pid);
 				}
 
 				updated = !Object.Equals(procs, this.dev.Processes);
@@ -910,7 +910,7 @@ namespace ZALVERO.Net
 				Objects.Process[] procs = new Objects.Process[processes.Length];
 
 				for (int i = 0; i < processes.Length; i++) {
-					procs[i] = new Objects.Process((long)processes[i].GetUInt("ProcessId"));
+					procs[i] = new Objects.Process(processes[i].GetUInt("ProcessId"));
 					procs[i].Name = processes[i].GetString("Name");
 					procs[i].Exec = processes[i].GetString("CommandLine");
 					procs[i].RunTime = (long)((processes[i].GetULong("KernelModeTime") + processes[i].GetULong("UserModeTime")) / 10000000);	//Converts from 100-nanosecond units to seconds

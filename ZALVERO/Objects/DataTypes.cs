@@ -211,7 +211,7 @@ namespace ZALVERO.Objects {
 		/// <summary>
 		/// Zero is the unset state and prints as an empty string.
 		/// </summary>
-		public RouteProtocolEnum Value = (RouteProtocolEnum) 0;
+		public RouteProtocolEnum Value = 0;
 
 		public override string ToString() {
 			switch(Value) {
@@ -236,7 +236,7 @@ namespace ZALVERO.Objects {
 
 	[Serializable]
 	public class RouteType {
-		public RouteTypeEnum Value = (RouteTypeEnum) 0;
+		public RouteTypeEnum Value = 0;
 
 		public override string ToString() {
 			switch(Value) {
@@ -254,7 +254,7 @@ namespace ZALVERO.Objects {
 	/// </summary>
 	[Serializable]
 	public class NICType {
-		public NICTypeEnum Value = (NICTypeEnum) 0;
+		public NICTypeEnum Value = 0;
 
 		public override string ToString() {
 			switch(Value) {
@@ -297,7 +297,7 @@ namespace ZALVERO.Objects {
     
 	[Serializable]
 	public class NICStatus {
-		public NICStatusEnum Value = (NICStatusEnum) 0;
+		public NICStatusEnum Value = 0;
 
 		public override string ToString() {
 			switch(Value) {

@@ -14,8 +14,7 @@ namespace ZALVERO.Objects {
 			return this.Class;
 		}
 		public HardwareParameter[] GetParameters() {
-			// The array element type is taken from a throwaway instance.
-			return (HardwareParameter[]) this.Parameters.ToArray(new HardwareParameter("").GetType());
+			return (HardwareParameter[]) this.Parameters.ToArray(typeof(HardwareParameter));
 		}
 
 		public void AddParameter(HardwareParameter p) {

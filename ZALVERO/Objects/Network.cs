@@ -54,10 +54,9 @@ namespace ZALVERO.Objects {
             return new SortedList(this.Networks);
         }
         public Network GetNetwork(string net) {
-            IPAddress temp = new IPAddress(net);
             // Networks are keyed by base address as long, so the string must be the exact network
             // address or null comes back.
-            return (Network)GetNetworks()[temp.ToLong()];
+            return (Network)GetNetworks()[new IPAddress(net).ToLong()];
         }
         public ArrayList GetDevices() {
             return this.Devices;
