@@ -1,3 +1,5 @@
+using System.Net;
+
 namespace NetUtil;
 
 /// <summary>How a client reaches the server: the part that tunnels, P2P targets and P2P listeners share.</summary>
@@ -30,7 +32,7 @@ public abstract class ServerConnectionConfig
 
     protected void RequirePort(int port, string name)
     {
-        if (port is < 0 or > 65_535) throw new InvalidOperationException($"{Name}.{name} must be between 0 and 65535.");
+        if (port is < IPEndPoint.MinPort or > IPEndPoint.MaxPort) throw new InvalidOperationException($"{Name}.{name} must be between 0 and 65535.");
     }
 }
 

@@ -189,7 +189,7 @@ public sealed class ServerConfig
     private static void RequirePort(int port, string name)
     {
         // Port 0 is accepted here; only values outside 0..65535 are rejected.
-        if (port is < 0 or > 65_535) throw new InvalidOperationException($"{name} must be between {0} and {65_535}.");
+        if (port is < IPEndPoint.MinPort or > IPEndPoint.MaxPort) throw new InvalidOperationException($"{name} must be between {IPEndPoint.MinPort} and {IPEndPoint.MaxPort}.");
     }
 }
 
@@ -229,7 +229,7 @@ public sealed class RouteConfig
         }
 
         Require(ApiKey, nameof(ApiKey));
-        if (RemotePort is < 0 or > 65_535) throw new InvalidOperationException($"{RouteLabel()}.{nameof(RemotePort)} must be between {0} and {65_535}.");
+        if (RemotePort is < IPEndPoint.MinPort or > IPEndPoint.MaxPort) throw new InvalidOperationException($"{RouteLabel()}.{nameof(RemotePort)} must be between {IPEndPoint.MinPort} and {IPEndPoint.MaxPort}.");
         // The default name uses the port, e.g. RemotePort 8080 gives "port-8080". Validation runs
         // before the server's duplicate-name check, so two unnamed routes on one port collide by
         // name first.

@@ -913,7 +913,7 @@ namespace ZALVERO.Net
 					procs[i] = new Objects.Process(processes[i].GetUInt("ProcessId"));
 					procs[i].Name = processes[i].GetString("Name");
 					procs[i].Exec = processes[i].GetString("CommandLine");
-					procs[i].RunTime = (long)((processes[i].GetULong("KernelModeTime") + processes[i].GetULong("UserModeTime")) / 10000000);	//Converts from 100-nanosecond units to seconds
+					procs[i].RunTime = (long)((processes[i].GetULong("KernelModeTime") + processes[i].GetULong("UserModeTime")) / TimeSpan.TicksPerSecond);	//Converts from 100-nanosecond units to seconds
 					// The working set is in bytes and is stored in KB. For example, 8388608
 					// becomes 8192.
 					procs[i].MemUse = (long)processes[i].GetULong("WorkingSetSize") / 1024;

@@ -43,7 +43,7 @@ namespace ZALVERO.Objects {
 		/// when one exists.
 		/// </summary>
 		public string FingerPrintString() {
-			if(this.fingerprint.Value == 0) {
+			if(this.fingerprint.Value == DeviceTypeEnum.UNKNOWN) {
 				return this.actualtype.ToString();
 			} else {
 				return this.actualtype.ToString() + "\n (" + this.fingerprint.ToString() + "?)";
@@ -57,7 +57,7 @@ namespace ZALVERO.Objects {
 
 		public string ActualTypeString() {
 			// Without a confirmed type, falls back to the fingerprint text.
-			if(this.actualtype.Value == 0 || this.actualtype.Value == DeviceTypeEnum.NORESPONSE)
+			if(this.actualtype.Value == DeviceTypeEnum.UNKNOWN || this.actualtype.Value == DeviceTypeEnum.NORESPONSE)
 				return this.FingerPrintString();
 			return this.actualtype.ToString();
 		}

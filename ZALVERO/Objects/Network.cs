@@ -30,8 +30,7 @@ namespace ZALVERO.Objects {
 
         //Safe function
         public void AddDevice(Device dev) {
-            // Infinite wait.
-            this.rwlock.AcquireWriterLock(-1);
+            this.rwlock.AcquireWriterLock(System.Threading.Timeout.Infinite);
             if(!this.Devices.Contains(dev))
                 this.Devices.Add(dev);
             this.rwlock.ReleaseWriterLock();
@@ -42,7 +41,7 @@ namespace ZALVERO.Objects {
 
         public SortedList GetNetworks() {
             if(IsDirty || this.Networks == null) {
-                this.rwlock.AcquireWriterLock(-1);
+                this.rwlock.AcquireWriterLock(System.Threading.Timeout.Infinite);
                 try {
                     RecreateNetworks();
                 } finally {
@@ -73,7 +72,7 @@ namespace ZALVERO.Objects {
                 // Devices left with no network are dropped from the device list as well.
                 tempdev.Associations.Remove(GetNetwork(net));
                 if(tempdev.Associations.Count == 0) {
-                    this.rwlock.AcquireWriterLock(-1);
+                    this.rwlock.AcquireWriterLock(System.Threading.Timeout.Infinite);
                     this.Devices.Remove(tempdev);
                     this.rwlock.ReleaseWriterLock();
                 }
@@ -93,7 +92,7 @@ namespace ZALVERO.Objects {
 				for(int i = n.Devices.IndexOfValue(d); i >= 0; i = n.Devices.IndexOfValue(d))
 					n.Devices.RemoveAt(i);
 			}
-            this.rwlock.AcquireWriterLock(-1);
+            this.rwlock.AcquireWriterLock(System.Threading.Timeout.Infinite);
             this.Devices.Remove(d);
             this.rwlock.ReleaseWriterLock();
             this.IsDirty = true;
@@ -206,7 +205,7 @@ namespace ZALVERO.Objects {
         /// Linear search over all addresses of all devices; returns null when none matches.
         /// </summary>
         public Device FindDevice(IPAddress Host) {
-            this.rwlock.AcquireReaderLock(-1);
+            this.rwlock.AcquireReaderLock(System.Threading.Timeout.Infinite);
             Device tempDevice = null;
             bool endloop = false;
             try {
