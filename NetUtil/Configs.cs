@@ -132,9 +132,9 @@ public sealed class ServerConfig
         // A P2P route with a blank ClientApiKey accepts its provider ApiKey for clients too (see
         // AcceptsClientApiKey), so only routes with an explicit client key are checked against
         // provider keys.
-        var sameLegacyP2pClientKey = P2pRoutes.Where(x => !string.IsNullOrWhiteSpace(x.ClientApiKey));
+        var explicitClientKeyRoutes = P2pRoutes.Where(x => !string.IsNullOrWhiteSpace(x.ClientApiKey));
         var providerKeySet = P2pRoutes.Select(x => x.ApiKey).ToHashSet(StringComparer.Ordinal);
-        var p2pAgentSameAsProvider = sameLegacyP2pClientKey.FirstOrDefault(x => providerKeySet.Contains(x.ClientApiKey));
+        var p2pAgentSameAsProvider = explicitClientKeyRoutes.FirstOrDefault(x => providerKeySet.Contains(x.ClientApiKey));
         if (p2pAgentSameAsProvider != null) throw new InvalidOperationException("P2P client API key conflicts with a provider API key: " + SecretText.Prefix(p2pAgentSameAsProvider.ClientApiKey));
     }
 
