@@ -57,8 +57,7 @@ namespace ZALVERO.Net
 				// skipped without a placeholder.
 				foreach (ushort oFeature in Instance.GetUShortArray("BiosCharacteristics"))
 				{
-					int intValue = System.Convert.ToInt32(oFeature);
-					switch(intValue)
+					switch(oFeature)
 					{
 						case 4 :
 							oFeatures.AddValue("ISA");

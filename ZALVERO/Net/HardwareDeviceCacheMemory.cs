@@ -131,8 +131,7 @@ namespace ZALVERO.Net
 				// dropped without a placeholder.
 				foreach (ushort oSRAM in Instance.GetUShortArray("SupportedSRAM"))
 				{
-					int intValue = System.Convert.ToInt32(oSRAM);
-					switch(intValue)
+					switch(oSRAM)
 					{
 						case 2 :
 							oSupportedSRAM.AddValue("Non-Burst");
@@ -167,8 +166,7 @@ namespace ZALVERO.Net
 				// mirrored in the other.
 				foreach (ushort oSRAM in Instance.GetUShortArray("CurrentSRAM"))
 				{
-					int intValue = System.Convert.ToInt32(oSRAM);
-					switch(intValue)
+					switch(oSRAM)
 					{
 						case 2 :
 							oCurrentSRAM.AddValue("Non-Burst");

@@ -34,8 +34,7 @@ namespace ZALVERO.Net
 				// and 7 show "Desktop" and "Tower".
 				foreach ( ushort ChassisType in Instance.GetUShortArray( "ChassisTypes" ) )
 				{
-					int _ChassisType =  System.Convert.ToInt32( ChassisType );
-					switch ( _ChassisType )
+					switch ( ChassisType )
 					{
 						// Codes below 3 and above 24 have no case and are shown as "Unknown".
 						case  3 : Chasses.AddValue( "Desktop" ); break;

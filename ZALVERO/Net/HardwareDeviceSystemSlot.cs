@@ -41,10 +41,7 @@ namespace ZALVERO.Net
 				// produce duplicate names in the report.
 				foreach ( ushort ConnectorType in Instance.GetUShortArray( "ConnectorType" ) ) 
 				{
-					// Widening to int does not change the value; the switch matches the same
-					// numbers as the raw ushort.
-					int _ConnectorType =  System.Convert.ToInt32( ConnectorType );
-					switch ( _ConnectorType )
+					switch ( ConnectorType )
 					{
 						// Codes 0 and 1 have no case here and fall to "Unknown" along with any
 						// code above 121.
@@ -271,8 +268,7 @@ namespace ZALVERO.Net
 				HardwareParameter Voltage = new HardwareParameter( "Supported Voltage(s)" );
 				foreach ( ushort VoltageSupport in Instance.GetUShortArray( "VccMixedVoltageSupport" ) )
 				{
-					int _VoltageSupport =  System.Convert.ToInt32( VoltageSupport );
-					switch ( _VoltageSupport )
+					switch ( VoltageSupport )
 					{
 						case 1 : Voltage.AddValue( "Other" ); break;
 						case 2 : Voltage.AddValue( "3.3V" ); break;
